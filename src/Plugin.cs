@@ -1,9 +1,9 @@
 /*
  * Binds every setting the add-on reads to the BepInEx config file, then applies all Harmony
- * patches in the assembly and calls Panel.Ensure and LoadPanel.Ensure. The static Instance, Log
- * and ConfigEntry fields are shared by the rest of the code, so they are usable only after Awake
- * has run. Readers go through each entry's Value, so they always see the entry's current setting
- * rather than a copy taken at startup.
+ * patches in the assembly and calls Panel.Ensure, LoadPanel.Ensure, Host.Ensure and Hud.Ensure.
+ * The static Instance, Log and ConfigEntry fields are shared by the rest of the code, so they are
+ * usable only after Awake has run. Readers go through each entry's Value, so they always see the
+ * entry's current setting rather than a copy taken at startup.
  */
 using BepInEx;
 using BepInEx.Configuration;
@@ -103,6 +103,8 @@ namespace LateJoin
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             Panel.Ensure();
             LoadPanel.Ensure();
+            Host.Ensure();
+            Hud.Ensure();
             Log.LogInfo(Name + " " + Version + " loaded.");
         }
 

@@ -13,9 +13,9 @@ namespace LateJoin
     [HarmonyPatch(typeof(NetworkConnect), nameof(NetworkConnect.OnConnectedToMaster))]
     internal static class RoomPrefix
     {
-        private const string Zh = "[晚加入主机]";
-        private const string ZhTw = "[晚加入主機]";
-        private const string En = "[LateJoin Host]";
+        internal const string Zh = "[晚加入主机]";
+        internal const string ZhTw = "[晚加入主機]";
+        internal const string En = "[LateJoin Host]";
 
         internal static string Current
         {

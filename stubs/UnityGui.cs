@@ -1,0 +1,514 @@
+// Stand-in for the Unity engine (UnityEngine): immediate-mode GUI - GUI, GUIUtility, GUIStyle,
+// GUISkin, GUIContent and Event. Controls answer the events Stand.Frames sends; during Repaint
+// the texts are recorded in screen pixels (after GUI.matrix, windows, groups and scroll views).
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Stand;
+
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+    public enum FocusType { Native = 0, Keyboard = 1, Passive = 2 }
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextClipping { Overflow, Clip }
+    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
+
+    public sealed class Event
+    {
+        internal Vector2 screen;    // pointer in screen pixels, top left origin
+        public EventType type { get; set; }
+        public EventType rawType { get; internal set; }
+        public KeyCode keyCode { get; set; }
+        public char character { get; set; }
+        public int button { get; set; }
+        public int clickCount { get; set; }
+        public Vector2 delta { get; set; }
+        public bool shift => false;
+        public bool alt => false;
+        public bool control => false;
+        public bool isMouse => rawType <= EventType.MouseDrag;
+        public bool isKey => rawType == EventType.KeyDown || rawType == EventType.KeyUp;
+        // In the current GUI space; outside the current clip area it is far away, so nothing there is hit.
+        public Vector2 mousePosition
+        {
+            get => GUI.Local(screen);
+            set => screen = GUIUtility.GUIToScreenPoint(value);
+        }
+        public static Event current { get; set; }
+        public void Use() => type = EventType.Used;
+    }
+
+    public sealed class GUIContent
+    {
+        public string text;
+        public Texture image;
+        public string tooltip = "";
+        public GUIContent() : this("") { }
+        public GUIContent(string text) { this.text = text; }
+        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
+        public GUIContent(Texture image) { text = ""; this.image = image; }
+        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
+        public static GUIContent none { get; } = new GUIContent("");
+    }
+
+    public class GUIStyleState
+    {
+        public Color textColor = Color.black;
+        public Texture2D background;
+        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background };
+    }
+
+    public class GUIStyle
+    {
+        static readonly Regex Tags = new Regex("</?(b|i|color|size|material|quad)(=[^>]*)?>");
+        public string name = "";
+        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
+        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
+        public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
+        public int fontSize;
+        public FontStyle fontStyle;
+        public TextAnchor alignment;
+        public bool wordWrap, richText, stretchWidth = true, stretchHeight;
+        public TextClipping clipping;
+        public ImagePosition imagePosition;
+        public float fixedWidth, fixedHeight;
+        public Vector2 contentOffset;
+
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            name = other.name;
+            normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
+            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
+            border = Copy(other.border); margin = Copy(other.margin); padding = Copy(other.padding); overflow = Copy(other.overflow);
+            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            wordWrap = other.wordWrap; richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            clipping = other.clipping; imagePosition = other.imagePosition;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; contentOffset = other.contentOffset;
+        }
+
+        static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
+
+        public static GUIStyle none { get; } = new GUIStyle { name = "none" };
+        public static implicit operator GUIStyle(string styleName) => GUI.skin.Find(styleName);
+
+        int Size => fontSize > 0 ? fontSize : 13;
+        public float lineHeight => Size * 1.3f;
+
+        internal string Plain(string text) => text == null ? "" : richText ? Tags.Replace(text, "") : text;
+
+        internal static bool Wide(char c) => c >= 0x1100 && (c <= 0x115F || (c >= 0x2E80 && c <= 0xA4CF) || (c >= 0xAC00 && c <= 0xD7A3)
+            || (c >= 0xF900 && c <= 0xFAFF) || (c >= 0xFE30 && c <= 0xFE4F) || (c >= 0xFF00 && c <= 0xFF60) || (c >= 0xFFE0 && c <= 0xFFE6));
+
+        float Width(string s, int from, int to)
+        {
+            float w = 0;
+            for (int i = from; i < to; i++) w += Wide(s[i]) ? Size : 0.55f * Size;
+            return w;
+        }
+
+        public Vector2 CalcSize(GUIContent content)
+        {
+            var lines = Plain(content?.text).Split('\n');
+            float w = 0;
+            foreach (var line in lines) w = Math.Max(w, Width(line, 0, line.Length));
+            var size = new Vector2(w + padding.horizontal, lines.Length * lineHeight + padding.vertical);
+            if (fixedWidth > 0) size.x = fixedWidth;
+            if (fixedHeight > 0) size.y = fixedHeight;
+            return size;
+        }
+
+        public float CalcHeight(GUIContent content, float width)
+        {
+            if (fixedHeight > 0) return fixedHeight;
+            int count = 0;
+            foreach (var line in Plain(content?.text).Split('\n')) count += wordWrap ? Wrap(line, width - padding.horizontal) : 1;
+            return count * lineHeight + padding.vertical;
+        }
+
+        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
+        {
+            minWidth = maxWidth = CalcSize(content).x;
+        }
+
+        // Lines a text takes when wrapped at words (wide characters may break anywhere).
+        int Wrap(string line, float avail)
+        {
+            if (avail <= 0) return 1;
+            int lines = 1;
+            float x = 0;
+            for (int i = 0; i < line.Length;)
+            {
+                int j = i + 1;
+                if (line[i] != ' ' && !Wide(line[i]))
+                {
+                    while (j < line.Length && line[j] != ' ' && !Wide(line[j])) j++;
+                }
+                float w = Width(line, i, j);
+                if (x > 0 && x + w > avail && line[i] != ' ')
+                {
+                    lines++;
+                    x = 0;
+                }
+                x += w;
+                i = j;
+            }
+            return lines;
+        }
+    }
+
+    public sealed class GUISkin : Object
+    {
+        public GUIStyle label, button, box, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, horizontalScrollbar, scrollView;
+
+        internal static readonly GUISkin Default = Make();
+
+        static GUISkin Make()
+        {
+            GUIStyle S(string n, int pad, bool wrap = false, TextAnchor a = TextAnchor.UpperLeft)
+            {
+                var s = new GUIStyle { name = n, wordWrap = wrap, richText = true, alignment = a, padding = new RectOffset(pad, pad, pad, pad) };
+                s.normal.textColor = s.hover.textColor = s.active.textColor = s.focused.textColor = Color.white;
+                return s;
+            }
+            return new GUISkin
+            {
+                name = "Default",
+                label = S("label", 2, true), button = S("button", 4, false, TextAnchor.MiddleCenter),
+                box = S("box", 4, true, TextAnchor.UpperCenter), textField = S("textfield", 3), textArea = S("textarea", 3, true),
+                toggle = S("toggle", 2), window = S("window", 8, false, TextAnchor.UpperCenter),
+                horizontalSlider = S("horizontalslider", 0), horizontalSliderThumb = S("horizontalsliderthumb", 0),
+                verticalScrollbar = S("verticalscrollbar", 0), horizontalScrollbar = S("horizontalscrollbar", 0), scrollView = S("scrollview", 0),
+            };
+        }
+
+        public GUIStyle FindStyle(string styleName) => Find(styleName);
+        internal GUIStyle Find(string n)
+        {
+            foreach (var s in new[] { label, button, box, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, horizontalScrollbar, scrollView })
+            {
+                if (string.Equals(s.name, n, StringComparison.OrdinalIgnoreCase)) return s;
+            }
+            return GUIStyle.none;
+        }
+    }
+
+    public static class GUIUtility
+    {
+        public static int hotControl { get; set; }
+        public static int keyboardControl { get; set; }
+        public static int GetControlID(FocusType focus) => GUI.NextId();
+        public static int GetControlID(FocusType focus, Rect position) => GUI.NextId();
+        public static int GetControlID(int hint, FocusType focus) => GUI.NextId();
+        public static int GetControlID(int hint, FocusType focus, Rect position) => GUI.NextId();
+        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.Screen(guiPoint);
+        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.matrix.inverse.MultiplyPoint3x4(screenPoint) - (Vector3)GUI.Origin;
+    }
+
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+
+        struct Area
+        {
+            public Vector2 origin;  // GUI-space offset of this area's content
+            public Rect clip;       // visible part in screen pixels
+        }
+
+        static readonly List<Area> areas = new List<Area>();
+        static readonly Dictionary<string, int> named = new Dictionary<string, int>();
+        static string nextName, wantFocus;
+        static int owner, counter;
+        static List<Drawn> record;
+        static GUISkin currentSkin;
+
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+        public static bool changed { get; set; }
+        public static int depth { get; set; }
+        public static string tooltip { get; set; } = "";
+        public static GUISkin skin
+        {
+            get => currentSkin ?? GUISkin.Default;
+            set => currentSkin = value;
+        }
+
+        // Start of one behaviour's OnGUI call: state back to defaults as in Unity.
+        internal static void Begin(int ownerId, List<Drawn> drawn)
+        {
+            owner = ownerId;
+            counter = 0;
+            record = drawn;
+            areas.Clear();
+            matrix = Matrix4x4.identity;
+            color = backgroundColor = contentColor = Color.white;
+            enabled = true;
+            changed = false;
+            currentSkin = null;
+            nextName = null;
+        }
+
+        internal static void Forget()
+        {
+            named.Clear();
+            nextName = wantFocus = null;
+            areas.Clear();
+        }
+
+        internal static int NextId()
+        {
+            int id = unchecked(owner * 65536 + ++counter);
+            if (nextName != null)
+            {
+                named[nextName] = id;
+                if (wantFocus == nextName)
+                {
+                    GUIUtility.keyboardControl = id;
+                    wantFocus = null;
+                }
+                nextName = null;
+            }
+            return id;
+        }
+
+        internal static Vector2 Origin => areas.Count > 0 ? areas[areas.Count - 1].origin : Vector2.zero;
+        static Rect Clip => areas.Count > 0 ? areas[areas.Count - 1].clip : new Rect(0, 0, UnityEngine.Screen.width, UnityEngine.Screen.height);
+
+        internal static Vector2 Screen(Vector2 local) => matrix.MultiplyPoint3x4(local + Origin);
+
+        internal static Vector2 Local(Vector2 screen)
+        {
+            if (!Clip.Contains(screen)) return new Vector2(-1e6f, -1e6f);
+            return (Vector2)matrix.inverse.MultiplyPoint3x4(screen) - Origin;
+        }
+
+        static Rect ToScreen(Rect r)
+        {
+            Vector2 a = Screen(r.position), b = Screen(new Vector2(r.xMax, r.yMax));
+            return Rect.MinMaxRect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
+        }
+
+        static Rect Cut(Rect a, Rect b) => Rect.MinMaxRect(Math.Max(a.xMin, b.xMin), Math.Max(a.yMin, b.yMin), Math.Min(a.xMax, b.xMax), Math.Min(a.yMax, b.yMax));
+
+        static void Push(Vector2 offset, Rect clipLocal)
+        {
+            var area = new Area { origin = Origin + offset, clip = Cut(Clip, ToScreen(clipLocal)) };
+            areas.Add(area);
+        }
+
+        static void Pop()
+        {
+            if (areas.Count > 0) areas.RemoveAt(areas.Count - 1);
+        }
+
+        static Event E => Event.current ?? new Event { type = EventType.Ignore };
+        static bool Hit(Rect r) => enabled && r.Contains(E.mousePosition);
+
+        // Records the visible part of a text drawn in Repaint.
+        static void Text(Rect r, string text, GUIStyle style)
+        {
+            if (record == null || E.type != EventType.Repaint || string.IsNullOrEmpty(text)) return;
+            var s = Cut(ToScreen(r), Clip);
+            if (s.width <= 0 || s.height <= 0) return;
+            var c = color * contentColor * (style ?? GUIStyle.none).normal.textColor;
+            if (!enabled) c.a *= 0.5f;
+            record.Add(new Drawn { Text = (style ?? GUIStyle.none).Plain(text), Screen = s, Color = c });
+        }
+
+        public static void Label(Rect position, string text) => Label(position, text, skin.label);
+        public static void Label(Rect position, GUIContent content) => Label(position, content?.text, skin.label);
+        public static void Label(Rect position, Texture image) { }
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text, style);
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            GUIUtility.GetControlID(FocusType.Passive);
+            Text(position, text, style);
+        }
+
+        public static void Box(Rect position, string text) => Label(position, text, skin.box);
+        public static void Box(Rect position, GUIContent content) => Label(position, content?.text, skin.box);
+        public static void Box(Rect position, string text, GUIStyle style) => Label(position, text, style);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text, style);
+
+        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
+        public static bool Button(Rect position, GUIContent content) => Button(position, content?.text, skin.button);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content?.text, style);
+        // True on a mouse down inside (Unity answers on the matching mouse up; a click sends both).
+        public static bool Button(Rect position, string text, GUIStyle style)
+        {
+            int id = GUIUtility.GetControlID(FocusType.Passive, position);
+            var e = E;
+            if (e.type == EventType.MouseDown && Hit(position))
+            {
+                GUIUtility.hotControl = id;
+                e.Use();
+                changed = true;
+                return true;
+            }
+            if (e.type == EventType.MouseUp && GUIUtility.hotControl == id)
+            {
+                GUIUtility.hotControl = 0;
+                e.Use();
+            }
+            Text(position, text, style);
+            return false;
+        }
+
+        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, text, skin.toggle);
+        public static bool Toggle(Rect position, bool value, GUIContent content) => Toggle(position, value, content?.text, skin.toggle);
+        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => Toggle(position, value, content?.text, style);
+        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Button(position, text, style) ? !value : value;
+
+        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
+        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
+        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Edit(position, text, maxLength, style, false);
+        public static string TextArea(Rect position, string text) => Edit(position, text, -1, skin.textArea, true);
+        public static string TextArea(Rect position, string text, GUIStyle style) => Edit(position, text, -1, style, true);
+
+        static string Edit(Rect position, string text, int maxLength, GUIStyle style, bool multiline)
+        {
+            text ??= "";
+            int id = GUIUtility.GetControlID(FocusType.Keyboard, position);
+            var e = E;
+            if (e.type == EventType.MouseDown && Hit(position))
+            {
+                GUIUtility.keyboardControl = id;
+                e.Use();
+            }
+            else if (e.type == EventType.KeyDown && GUIUtility.keyboardControl == id && enabled)
+            {
+                char c = e.keyCode == KeyCode.Return && multiline ? '\n' : e.character;
+                if (e.keyCode == KeyCode.Backspace)
+                {
+                    if (text.Length > 0) text = text.Substring(0, text.Length - 1);
+                    changed = true;
+                    e.Use();
+                }
+                else if (c != '\0' && (!char.IsControl(c) || (multiline && c == '\n')))
+                {
+                    if (maxLength < 0 || text.Length < maxLength)
+                    {
+                        text += c;
+                        changed = true;
+                    }
+                    e.Use();
+                }
+            }
+            Text(position, text, style);
+            return text;
+        }
+
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
+            => HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
+        {
+            int id = GUIUtility.GetControlID(FocusType.Passive, position);
+            var e = E;
+            float At() => leftValue + (rightValue - leftValue) * Mathf.Clamp01((e.mousePosition.x - position.x) / position.width);
+            if (e.type == EventType.MouseDown && Hit(position))
+            {
+                GUIUtility.hotControl = id;
+                value = At();
+                changed = true;
+                e.Use();
+            }
+            else if (e.type == EventType.MouseDrag && GUIUtility.hotControl == id)
+            {
+                value = At();
+                changed = true;
+                e.Use();
+            }
+            else if (e.type == EventType.MouseUp && GUIUtility.hotControl == id)
+            {
+                GUIUtility.hotControl = 0;
+                e.Use();
+            }
+            return value;
+        }
+
+        public static void SetNextControlName(string name) => nextName = name;
+
+        public static void FocusControl(string name)
+        {
+            if (string.IsNullOrEmpty(name)) GUIUtility.keyboardControl = 0;
+            else if (named.TryGetValue(name, out int id)) GUIUtility.keyboardControl = id;
+            else wantFocus = name;
+        }
+
+        public static string GetNameOfFocusedControl()
+        {
+            if (GUIUtility.keyboardControl == 0) return "";
+            foreach (var pair in named)
+            {
+                if (pair.Value == GUIUtility.keyboardControl) return pair.Key;
+            }
+            return "";
+        }
+
+        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, float borderRadius) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, Vector4 borderRadiuses) { }
+
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text, skin.window);
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content?.text, skin.window);
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style) => Window(id, clientRect, func, title?.text, style);
+        // Calls the window function at once with the window's origin pushed.
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
+        {
+            Text(new Rect(clientRect.x, clientRect.y, clientRect.width, Math.Min(clientRect.height, 20)), text, style);
+            Push(clientRect.position, clientRect);
+            try
+            {
+                func(id);
+            }
+            finally
+            {
+                Pop();
+            }
+            return clientRect;
+        }
+
+        // Dragging is not simulated; a mouse down in the area is used so it does not fall through.
+        public static void DragWindow(Rect position)
+        {
+            if (E.type == EventType.MouseDown && Hit(position)) E.Use();
+        }
+        public static void DragWindow() { }
+
+        public static void BeginGroup(Rect position) => Push(position.position, position);
+        public static void EndGroup() => Pop();
+
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
+            => BeginScrollView(position, scrollPosition, viewRect, false, false, skin.horizontalScrollbar, skin.verticalScrollbar);
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
+            => BeginScrollView(position, scrollPosition, viewRect, alwaysShowHorizontal, alwaysShowVertical, skin.horizontalScrollbar, skin.verticalScrollbar);
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
+            => BeginScrollView(position, scrollPosition, viewRect, false, false, horizontalScrollbar, verticalScrollbar);
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
+        {
+            var e = E;
+            if (e.type == EventType.ScrollWheel && Hit(position))
+            {
+                scrollPosition += e.delta * 20f;
+                e.Use();
+            }
+            scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0, Math.Max(0, viewRect.width - position.width));
+            scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0, Math.Max(0, viewRect.height - position.height));
+            Push(position.position - scrollPosition - viewRect.position, position);
+            return scrollPosition;
+        }
+        public static void EndScrollView() => Pop();
+        public static void EndScrollView(bool handleScrollWheel) => Pop();
+    }
+}

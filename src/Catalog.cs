@@ -131,7 +131,7 @@ namespace LateJoin
         internal static void Rename(SaveInfo info, string name)
         {
             if (info == null || string.IsNullOrWhiteSpace(name)) return;
-            ES3Settings settings = new ES3Settings(Application.persistentDataPath + "/saves/" + info.Folder + "/" + info.Folder + ".es3",
+            ES3Settings settings = new ES3Settings(Application.persistentDataPath + "/saves/" + info.Folder + "/" + info.File + ".es3",
                 ES3.EncryptionType.AES, StatsManager.instance.totallyNormalString, null);
             ES3.Save("teamName", name.Trim(), settings);
             ES3.Save("teamNameChanged", true, settings);

@@ -388,6 +388,7 @@ internal static class LoadData
             Marks.Clear();
             Walks.Clear();
             InGame.Clear();
+            LoadAct.Forced.Clear();
             Shown = false;
             Joining = false;
             OnScreen = false;

@@ -112,6 +112,9 @@ public class LevelGenerator : MonoBehaviour
         string kind = Stand.Game.Kind(run.levelCurrent);
         int modules = 0;
 
+        // The scene has changed: from here on the new level is loading.
+        yield return new WaitForSeconds(0.3f);
+        run.restarting = false;
         for (int part = 0; part < 6; part++)
         {
             yield return new WaitForSeconds(0.15f);
@@ -137,7 +140,6 @@ public class LevelGenerator : MonoBehaviour
         if (Master && kind != "lobby") Stand.Game.SpawnModItems();
 
         GameDirector.instance.currentState = GameDirector.gameState.Start;
-        run.restarting = false;
         yield return new WaitForSeconds(1.5f);
         LoadingUI.instance.levelAnimationCompleted = true;
         if (local != null) local.levelAnimationCompleted = true;

@@ -34,28 +34,24 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName { get; }
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
     public static class Paths
     {
         // A fresh folder per process unless set.
-        public static string ConfigPath { get; set; } =
+        public static string ConfigPath { get; } =
             Path.Combine(Path.GetTempPath(), "stand-bepinex-" + Guid.NewGuid().ToString("N").Substring(0, 8), "BepInEx", "config");
     }
 
-    // Info, Logger and Config are ready before Awake, as with BepInEx.
+    // Logger and Config are ready before Awake, as with BepInEx.
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -63,10 +59,7 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             if (metadata == null) throw new InvalidOperationException(GetType().Name + " has no BepInPlugin attribute.");
-            PluginInfo info;
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out info)) info = new PluginInfo { Metadata = metadata };
-            Info = info;
-            Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
+            Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
     }
@@ -85,13 +78,7 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
-    }
-
-    public static class Logger
-    {
-        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+        Warning = 4, Info = 16
     }
 
     // Writes "[Info   :Name] text" lines to stdout and keeps them in Stand.Loader.Log.
@@ -108,12 +95,8 @@ namespace BepInEx.Logging
             Console.WriteLine(line);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -127,9 +110,7 @@ namespace BepInEx.Configuration
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
 
         public bool Equals(ConfigDefinition other) => other != null && other.Section == Section && other.Key == Key;
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section + "\n" + Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
@@ -137,22 +118,16 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -166,7 +141,7 @@ namespace BepInEx.Configuration
     {
         public virtual T[] AcceptableValues { get; }
 
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed.");
             AcceptableValues = acceptableValues;
@@ -184,7 +159,7 @@ namespace BepInEx.Configuration
         public virtual T MinValue { get; }
         public virtual T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue must be lower than maxValue");
             MinValue = minValue;
@@ -253,15 +228,13 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
             value = (T)ClampValue(defaultValue);
         }
 
-        // Set values go through the acceptable values; a change is saved and announced.
+        // Set values go through the acceptable values; a change is saved.
         public T Value
         {
             get => value;
@@ -282,17 +255,8 @@ namespace BepInEx.Configuration
 
         internal override void Changed()
         {
-            if (SettingChanged != null) SettingChanged(this, EventArgs.Empty);
             ConfigFile.OnChanged(this);
         }
-
-        public override string ToString() => Definition + " = " + GetSerializedValue();
-    }
-
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     // A .cfg file: read at creation (values wait for their Bind), rewritten at Bind and on every change.
@@ -304,8 +268,6 @@ namespace BepInEx.Configuration
         private bool binding;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public IEnumerable<ConfigDefinition> Keys => entries.Keys;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
@@ -317,8 +279,6 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -339,15 +299,14 @@ namespace BepInEx.Configuration
                 binding = false;
                 orphans.Remove(definition);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
         internal void OnChanged(ConfigEntryBase entry)
         {
             if (binding) return;
-            if (SettingChanged != null) SettingChanged(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
+            Save();
         }
 
         // Reads the file again: bound entries take its values, the rest wait for their Bind.
@@ -474,9 +433,7 @@ namespace Stand
                 manager = new GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(manager);
             }
-            T plugin = manager.AddComponent<T>();
-            info.Instance = plugin;
-            return plugin;
+            return manager.AddComponent<T>();
         }
 
         // Registers a further plug-in as loaded, without creating it.

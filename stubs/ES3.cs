@@ -23,21 +23,14 @@ public class ES3Settings
         this.encryptionPassword = encryptionPassword;
     }
 
-    public ES3Settings(string path = null, ES3Settings settings = null)
-        : this(path, settings != null ? settings.encryptionType : ES3.EncryptionType.None, settings != null ? settings.encryptionPassword : null, settings)
-    {
-    }
-
     internal string FullPath => Path.IsPathRooted(path) ? path : Path.Combine(UnityEngine.Application.persistentDataPath, path);
 }
 
 public static class ES3
 {
-    public enum EncryptionType { None, AES }
+    public enum EncryptionType { AES = 1 }
 
     private static readonly JsonSerializerOptions Options = new JsonSerializerOptions { IncludeFields = true };
-
-    public static bool FileExists(ES3Settings settings) => File.Exists(settings.FullPath);
 
     public static bool KeyExists(string key, ES3Settings settings) => Read(settings).ContainsKey(key);
 
@@ -50,9 +43,6 @@ public static class ES3
         return value == null ? default : value.Deserialize<T>(Options);
     }
 
-    public static T Load<T>(string key, T defaultValue, ES3Settings settings) =>
-        KeyExists(key, settings) ? Load<T>(key, settings) : defaultValue;
-
     public static void Save<T>(string key, T value, ES3Settings settings)
     {
         JsonObject all = Read(settings);
@@ -62,17 +52,6 @@ public static class ES3
             ["value"] = JsonSerializer.SerializeToNode(value, Options)
         };
         Write(all, settings);
-    }
-
-    public static void DeleteKey(string key, ES3Settings settings)
-    {
-        JsonObject all = Read(settings);
-        if (all.Remove(key)) Write(all, settings);
-    }
-
-    public static void DeleteFile(ES3Settings settings)
-    {
-        if (File.Exists(settings.FullPath)) File.Delete(settings.FullPath);
     }
 
     private static JsonObject Read(ES3Settings settings)

@@ -50,8 +50,6 @@ public static class SemiFunc
 
     public static bool IsMasterClient() => PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient;
 
-    public static bool IsMultiplayer() => PhotonNetwork.InRoom;
-
     // False while a chat box of the game is being typed in.
     public static bool NoTextInputsActive() => !Stand.Game.Chat;
 
@@ -367,7 +365,6 @@ namespace Stand
             Cloud.View(go, owner);
             var avatar = go.AddComponent<PlayerAvatar>();
             avatar.isLocal = local;
-            avatar.playerName = name;
             avatar.steamID = !local ? "76561198" + owner.ActorNumber.ToString("D9") : SteamClient.IsValid ? SteamClient.SteamId.Value.ToString() : "76561190000000000";
             avatar.clientPositionCurrent = go.transform.position;
             avatar.playerHealth = go.AddComponent<PlayerHealth>();
@@ -405,7 +402,7 @@ namespace Stand
             Resources.Asset(prefab);
             prefab.AddComponent<PhotonView>();
             var item = prefab.AddComponent<ItemAttributes>();
-            item.itemName = item.instanceName = id;
+            item.instanceName = id;
             item.value = 1500;
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache[id] = prefab;
             if (!modItems.Contains(id)) modItems.Add(id);
@@ -430,7 +427,6 @@ namespace Stand
             RunManager.instance.levelsCompleted = 0;
             DataDirector.instance.networkServerName = DataDirector.instance.networkJoinServerName = "";
             StatsManager.instance.teamName = "R.E.P.O.";
-            StatsManager.instance.saveFileCurrent = "";
             foreach (var id in modItems) ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache.Remove(id);
             modItems.Clear();
             stuck.Clear();

@@ -11,7 +11,7 @@ using UnityEngine;
 
 public class Module : MonoBehaviourPun
 {
-    public enum Type { Normal, Passage, DeadEnd, Extraction, Mega }
+    public enum Type { Normal, Mega = 4 }
 
     public Type type;
     public bool SetupDone;
@@ -191,7 +191,7 @@ public class LevelGenerator : MonoBehaviour
                 for (int i = 0; i < 5; i++)
                 {
                     var valuable = Make<ValuableObject>("Valuable " + i, new Vector3(i * 3f, 0.5f, 10f));
-                    valuable.dollarValueCurrent = valuable.dollarValueOriginal = 1000f + 250f * i;
+                    valuable.dollarValueCurrent = 1000f + 250f * i;
                     valuable.dollarValueSet = i < 4;
                     valuable.discovered = i < 2;
                     if (i == 0) round.dollarHaulList.Add(valuable.gameObject);
@@ -202,7 +202,6 @@ public class LevelGenerator : MonoBehaviour
                 for (int i = 0; i < names.Length; i++)
                 {
                     var item = Make<ItemAttributes>(names[i], new Vector3(i * 2f, 0.5f, 20f));
-                    item.itemName = names[i];
                     item.instanceName = names[i] + "/" + (i + 1);
                     item.value = i == 3 ? 0 : 2000 + 500 * i;
                     if (i < 2)

@@ -49,9 +49,7 @@ public class StatsManager : MonoBehaviour
 
     public static StatsManager instance;
     public string teamName = "R.E.P.O.";
-    public string saveFileCurrent = "";
     public string totallyNormalString = "Why would you want to cheat?... :o It's no fun. :')";
-    public Dictionary<string, string> playerNames = new Dictionary<string, string>();
     public Dictionary<string, Dictionary<string, int>> dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>>();
 
     void Awake()
@@ -137,9 +135,7 @@ public class StatsManager : MonoBehaviour
 
     public void SaveFileCreate()
     {
-        saveFileCurrent = "REPO_SAVE_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
         teamName = "R.E.P.O.";
-        playerNames = new Dictionary<string, string>();
         RunManager.instance.levelsCompleted = 0;
     }
 
@@ -147,9 +143,7 @@ public class StatsManager : MonoBehaviour
     public void SaveFileLoad(string _saveFileName, List<string> _backups = null)
     {
         var file = !File.Exists(SavePath(_saveFileName, _saveFileName)) && _backups != null && _backups.Count > 0 ? _backups[0] : _saveFileName;
-        saveFileCurrent = _saveFileName;
         teamName = Read<string>(_saveFileName, file, "teamName") ?? "R.E.P.O.";
-        playerNames = Read<Dictionary<string, string>>(_saveFileName, file, "playerNames") ?? new Dictionary<string, string>();
         RunManager.instance.levelsCompleted = Read<int>(_saveFileName, file, "runLevel");
     }
 }
@@ -243,7 +237,7 @@ public class NetworkManager : MonoBehaviourPunCallbacks
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, End }
+    public enum gameState { Load, Start, Main }
 
     public static GameDirector instance;
     public gameState currentState = gameState.Main;
@@ -278,46 +272,28 @@ public class AssetManager : MonoBehaviour
     void Awake() => instance = this;
 }
 
-public enum InputKey { Jump, Movement, Crouch, Grab, Rotate, Sprint, Interact, Inventory1, Inventory2, Inventory3, Tumble, Menu, Chat, Push, Pull, Map }
+public enum InputKey { }
 
 public class InputManager : MonoBehaviour
 {
     public static InputManager instance;
-    public float disableMovementTimer;
-    public float disableAimingTimer;
-    public float disableControlsTimer;
-    public List<InputKey> controlsExcept = new List<InputKey>();
 
     void Awake() => instance = this;
 
-    public void DisableMovement(float time = 0.1f) => disableMovementTimer = time;
+    public void DisableMovement(float time = 0.1f) { }
 
-    public void DisableAiming(float time = 0.1f) => disableAimingTimer = time;
+    public void DisableAiming(float time = 0.1f) { }
 
-    public void DisableControlsExcept(float time, List<InputKey> exceptKeys)
-    {
-        disableControlsTimer = time;
-        controlsExcept = exceptKeys;
-    }
-
-    void Update()
-    {
-        disableMovementTimer = Mathf.Max(0f, disableMovementTimer - Time.deltaTime);
-        disableAimingTimer = Mathf.Max(0f, disableAimingTimer - Time.deltaTime);
-        disableControlsTimer = Mathf.Max(0f, disableControlsTimer - Time.deltaTime);
-    }
+    public void DisableControlsExcept(float time, List<InputKey> exceptKeys) { }
 }
 
 public class MenuCursor : MonoBehaviour
 {
     public static MenuCursor instance;
-    public float overrideHideTimer;
 
     void Awake() => instance = this;
 
-    public void OverrideHide(float time) => overrideHideTimer = time;
-
-    void Update() => overrideHideTimer = Mathf.Max(0f, overrideHideTimer - Time.unscaledDeltaTime);
+    public void OverrideHide(float time) { }
 }
 
 // Keeps the cursor free for a while, then locks it again in gameplay.

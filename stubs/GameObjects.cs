@@ -14,7 +14,6 @@ public class PlayerAvatar : MonoBehaviourPun
     public bool isDisabled;
     public bool levelAnimationCompleted;
     public string steamID = "";
-    public string playerName = "";
     public Vector3 clientPositionCurrent;
     public Quaternion clientRotationCurrent = Quaternion.identity;
     public PlayerHealth playerHealth;
@@ -78,14 +77,12 @@ public class PlayerTumble : MonoBehaviourPun
 public class ValuableObject : MonoBehaviourPun
 {
     public bool dollarValueSet;
-    public float dollarValueOriginal;
     public float dollarValueCurrent;
     public bool discovered;
 
     [PunRPC]
     public void DollarValueSetRPC(float value)
     {
-        dollarValueOriginal = value;
         dollarValueCurrent = value;
         dollarValueSet = true;
     }
@@ -102,7 +99,6 @@ public class ValuableObject : MonoBehaviourPun
 
 public class ItemAttributes : MonoBehaviourPun
 {
-    public string itemName = "";
     public string instanceName = "";
     public int value;
 
@@ -125,7 +121,7 @@ public class ItemBattery : MonoBehaviourPun
 
 public class ItemEquippable : MonoBehaviourPun
 {
-    public enum ItemState { Idle, Equipping, Equipped, Unequipping }
+    public enum ItemState { Equipped = 2 }
 
     public ItemState currentState;
     public int inventorySpotIndex;
@@ -177,7 +173,6 @@ public class Enemy : MonoBehaviourPun
 
 public class EnemyHealth : MonoBehaviourPun
 {
-    public int health = 100;
     public bool dead;
 
     [PunRPC]
@@ -186,12 +181,11 @@ public class EnemyHealth : MonoBehaviourPun
 
 public class ExtractionPoint : MonoBehaviourPun
 {
-    public enum State { Idle, Active, Countdown, Hang, Extracting, Surplus, Success, Completed }
+    public enum State { Idle, Active, Countdown, Hang, Surplus = 5, Completed = 7 }
 
     public State currentState;
     public int haulGoal;
     public bool haulGoalFetched;
-    public int surplus;
 
     [PunRPC]
     public void HaulGoalSetRPC(int value)
@@ -204,7 +198,7 @@ public class ExtractionPoint : MonoBehaviourPun
     public void StateSetRPC(State state) => currentState = state;
 
     [PunRPC]
-    public void ExtractionPointSurplusRPC(int value) => surplus = value;
+    public void ExtractionPointSurplusRPC(int value) { }
 }
 
 public class PhysGrabObject : MonoBehaviourPun
@@ -232,7 +226,7 @@ public class PhysGrabHinge : MonoBehaviour
 
 public class BreakableFloor : MonoBehaviourPun
 {
-    public enum State { Idle, Breaking, Broken }
+    public enum State { Idle, Broken = 2 }
 
     public State stateCurrent;
 
@@ -242,7 +236,7 @@ public class BreakableFloor : MonoBehaviourPun
 
 public class ShopKeycardDoor : MonoBehaviourPun
 {
-    public enum State { Idle, Unlocking, Unlocked }
+    public enum State { Idle, Unlocked = 2 }
 
     public State currentState;
 

@@ -24,26 +24,6 @@ namespace Stand
         public RpcTarget? Group;
         public int[] TargetActors;
         public EventCaching Caching;
-        public ReceiverGroup Receivers;
-
-        public override string ToString()
-        {
-            string to = Target != null ? Target.NickName
-                : TargetActors != null ? "actors " + string.Join(",", TargetActors)
-                : Group != null ? Group.ToString() : Receivers.ToString();
-            return Kind == "rpc"
-                ? "rpc " + Method + "(" + string.Join(", ", (Args ?? new object[0]).Select(Show)) + ") view " + ViewID + " -> " + to
-                : "event " + Code + " " + Show(Content) + " -> " + to + (Caching != EventCaching.DoNotCache ? " [" + Caching + "]" : "");
-        }
-
-        private static string Show(object value)
-        {
-            if (value == null) return "null";
-            if (value is string text) return "\"" + text + "\"";
-            if (value is Hashtable table) return "{" + string.Join(", ", table.Select(p => Show(p.Key) + ": " + Show(p.Value))) + "}";
-            if (value is Array array && !(value is byte[])) return "[" + string.Join(", ", array.Cast<object>().Select(Show)) + "]";
-            return value.ToString();
-        }
     }
 
     public static class Cloud
@@ -168,7 +148,6 @@ namespace Stand
                 return null;
             }
             Player player = new Player(room.NextActor, nick, false);
-            player.UserId = "user" + player.ActorNumber;
             player.CustomProperties.Merge(props);
             room.Add(player);
             PhotonNetwork.NetworkingClient.Each<IInRoomCallbacks>(c => c.OnPlayerEnteredRoom(player));
@@ -194,15 +173,6 @@ namespace Stand
             }
             PhotonNetwork.NetworkingClient.Each<IInRoomCallbacks>(c => c.OnPlayerLeftRoom(p));
             if (master != null) PhotonNetwork.NetworkingClient.Each<IInRoomCallbacks>(c => c.OnMasterClientSwitched(master));
-        }
-
-        // A remote player sets his own properties.
-        public static void SetProps(Player p, Hashtable h)
-        {
-            p.CustomProperties.Merge(h);
-            Hashtable changed = new Hashtable();
-            changed.Merge(h);
-            PhotonNetwork.NetworkingClient.Each<IInRoomCallbacks>(c => c.OnPlayerPropertiesUpdate(p, changed));
         }
 
         // A remote client's instantiation reaches this machine; a failure makes this client leave the room.

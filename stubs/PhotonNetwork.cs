@@ -2,7 +2,6 @@
 // prefab pool, instantiation, events, room creation and joining. Callbacks arrive on later frames.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
@@ -57,13 +56,9 @@ namespace Photon.Pun
 
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient { Main = true };
         public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
-        public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
+        public static IPunPrefabPool PrefabPool { get; } = new DefaultPool();
         public static bool OfflineMode { get; set; }
         public static bool EnableCloseConnection { get; set; }
-        public static bool AutomaticallySyncScene { get; set; }
-        public static string GameVersion { get; set; }
-        public static int SendRate { get; set; } = 30;
-        public static int SerializationRate { get; set; } = 10;
 
         internal static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();
         private static readonly Dictionary<int, int> lastIds = new Dictionary<int, int>();
@@ -72,17 +67,11 @@ namespace Photon.Pun
         public static bool IsConnected => OfflineMode || NetworkingClient.IsConnected;
         public static bool IsConnectedAndReady => OfflineMode || NetworkingClient.IsConnectedAndReady;
         public static bool InRoom => NetworkingClient.InRoom;
-        public static bool InLobby => NetworkingClient.InLobby;
-        public static ClientState NetworkClientState => NetworkingClient.State;
         public static Room CurrentRoom => NetworkingClient.CurrentRoom;
         public static Player LocalPlayer => NetworkingClient.LocalPlayer;
         public static Player MasterClient => CurrentRoom == null ? null : CurrentRoom.GetPlayer(CurrentRoom.MasterClientId);
         public static bool IsMasterClient => OfflineMode || (InRoom && LocalPlayer.IsMasterClient);
-        public static Player[] PlayerList => CurrentRoom == null ? new Player[0] : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
-        public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
-        public static int CountOfPlayers => CurrentRoom == null ? 0 : CurrentRoom.PlayerCount;
         public static string CloudRegion => NetworkingClient.CloudRegion;
-        public static double Time => UnityEngine.Time.realtimeSinceStartup;
         public static int ServerTimestamp => (int)(UnityEngine.Time.realtimeSinceStartup * 1000f);
 
         public static string NickName
@@ -99,12 +88,8 @@ namespace Photon.Pun
         public static bool ConnectUsingSettings()
         {
             AppSettings settings = PhotonServerSettings.AppSettings;
-            NetworkingClient.AppId = settings.AppIdRealtime;
-            NetworkingClient.AppVersion = settings.AppVersion;
             return ConnectToRegion(settings.IsBestRegion ? Cloud.BestRegion() : settings.FixedRegion);
         }
-
-        public static bool ConnectToBestCloudServer() => ConnectToRegion(Cloud.BestRegion());
 
         public static bool ConnectToRegion(string region)
         {
@@ -113,10 +98,6 @@ namespace Photon.Pun
         }
 
         public static void Disconnect() => NetworkingClient.Disconnect();
-
-        public static bool JoinLobby() => NetworkingClient.OpJoinLobby(TypedLobby.Default);
-        public static bool JoinLobby(TypedLobby typedLobby) => NetworkingClient.OpJoinLobby(typedLobby ?? TypedLobby.Default);
-        public static bool LeaveLobby() => NetworkingClient.OpLeaveLobby();
 
         private static bool OnMaster => NetworkingClient.State == ClientState.ConnectedToMasterServer || NetworkingClient.State == ClientState.JoinedLobby;
 
@@ -175,7 +156,7 @@ namespace Photon.Pun
                 room.CustomProperties.Merge(info.CustomProperties);
                 for (int i = 1; i <= Math.Max(1, info.PlayerCount); i++)
                 {
-                    room.Add(new Player(i, i == 1 ? "Host" : "Player " + i, false) { UserId = "user" + i });
+                    room.Add(new Player(i, i == 1 ? "Host" : "Player " + i, false));
                 }
                 room.MasterClientId = 1;
                 info.playerCount++;
@@ -211,12 +192,6 @@ namespace Photon.Pun
             return true;
         }
 
-        public static PhotonView GetPhotonView(int viewID)
-        {
-            PhotonView view;
-            return Views.TryGetValue(viewID, out view) && view != null ? view : null;
-        }
-
         internal static int NextViewId(int actor)
         {
             int last;
@@ -232,22 +207,15 @@ namespace Photon.Pun
             return Spawn(prefabName, position, rotation, group, data, LocalPlayer);
         }
 
-        // Master only: an object owned by the room.
-        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
-        {
-            if (InRoom && !IsMasterClient) return null;
-            return Spawn(prefabName, position, rotation, group, data, null);
-        }
-
         private static GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation, byte group, object[] data, Player owner)
         {
             int id = NextViewId(owner != null && owner.ActorNumber > 0 ? owner.ActorNumber : 0);
-            GameObject go = Make(prefabName, position, rotation, data, owner, id);
+            GameObject go = Make(prefabName, position, rotation, owner, id);
             if (go != null && InRoom) SendInstantiate(prefabName, position, rotation, group, data, id);
             return go;
         }
 
-        private static GameObject Make(string prefabName, Vector3 position, Quaternion rotation, object[] data, Player owner, int id)
+        private static GameObject Make(string prefabName, Vector3 position, Quaternion rotation, Player owner, int id)
         {
             GameObject go = PrefabPool.Instantiate(prefabName, position, rotation);
             if (go == null) return null;
@@ -258,7 +226,6 @@ namespace Photon.Pun
             view.ViewID = id;
             view.InstantiationId = id;
             view.isRuntimeInstantiated = true;
-            view.InstantiationData = data;
             go.SetActive(true);
             return go;
         }
@@ -288,7 +255,7 @@ namespace Photon.Pun
             Vector3 position = instantiateEvent[(byte)1] is Vector3 p ? p : Vector3.zero;
             Quaternion rotation = instantiateEvent[(byte)2] is Quaternion r ? r : Quaternion.identity;
             int id = (int)instantiateEvent[(byte)7];
-            GameObject go = Make(prefabName, position, rotation, instantiateEvent[(byte)5] as object[], creator, id);
+            GameObject go = Make(prefabName, position, rotation, creator, id);
             if (go == null) throw new InvalidOperationException("PrefabPool could not instantiate \"" + prefabName + "\" (instantiation " + id + ").");
             return go;
         }
@@ -307,23 +274,7 @@ namespace Photon.Pun
             PrefabPool.Destroy(targetGo);
         }
 
-        public static void Destroy(PhotonView targetView)
-        {
-            if (targetView != null) Destroy(targetView.gameObject);
-        }
-
-        // Event codes of 200 and above are PUN's own.
-        public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
-        {
-            if (eventCode >= 200)
-            {
-                Console.Error.WriteLine("[Photon] RaiseEvent: event codes 200 and above are reserved (" + eventCode + ").");
-                return false;
-            }
-            return RaiseEventInternal(eventCode, eventContent, raiseEventOptions, sendOptions);
-        }
-
-        // Every event send: recorded in Cloud.Sent, room cache applied, delivered here when addressed here.
+        // Every event send: recorded in Cloud.Sent, room cache applied.
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool RaiseEventInternal(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
@@ -332,18 +283,11 @@ namespace Photon.Pun
             Sent sent = new Sent
             {
                 Kind = "event", Code = eventCode, Content = eventContent, TargetActors = options.TargetActors,
-                Caching = options.CachingOption, Receivers = options.Receivers
+                Caching = options.CachingOption
             };
             if (options.CachingOption == EventCaching.RemoveFromRoomCache) Cloud.Uncache(eventCode, eventContent as Hashtable);
             else if (options.CachingOption == EventCaching.AddToRoomCache || options.CachingOption == EventCaching.AddToRoomCacheGlobal) Cloud.Cache.Add(sent);
             Cloud.Record(sent);
-            bool here = options.TargetActors != null ? options.TargetActors.Contains(LocalPlayer.ActorNumber)
-                : options.Receivers == ReceiverGroup.All || (options.Receivers == ReceiverGroup.MasterClient && IsMasterClient);
-            if (here && options.CachingOption != EventCaching.RemoveFromRoomCache)
-            {
-                EventData data = new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber };
-                NetworkingClient.Later(1, () => NetworkingClient.Each<IOnEventCallback>(c => c.OnEvent(data)));
-            }
             return true;
         }
 
@@ -365,7 +309,6 @@ namespace Photon.Pun
             if (instance != null) return;
             GameObject go = new GameObject("PhotonMono");
             UnityEngine.Object.DontDestroyOnLoad(go);
-            go.hideFlags = HideFlags.HideAndDontSave;
             instance = go.AddComponent<PhotonMono>();
         }
 

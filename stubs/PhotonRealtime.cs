@@ -13,7 +13,6 @@ namespace ExitGames.Client.Photon
     public class Hashtable : Dictionary<object, object>
     {
         public Hashtable() { }
-        public Hashtable(int capacity) : base(capacity) { }
 
         // A missing key reads as null, as in Photon.
         public new object this[object key]
@@ -35,16 +34,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions();
-    }
-
-    public class EventData
-    {
-        public byte Code;
-        public object CustomData;
-        public int Sender;
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -57,7 +47,6 @@ namespace Photon.Realtime
         internal Room room;
         public int ActorNumber { get; internal set; }
         public string NickName { get; set; }
-        public string UserId { get; internal set; }
         public bool IsLocal { get; }
         public bool IsMasterClient => room != null && room.MasterClientId == ActorNumber;
         public Hashtable CustomProperties { get; } = new Hashtable();
@@ -80,8 +69,6 @@ namespace Photon.Realtime
                 PhotonNetwork.NetworkingClient.Later(1, () => PhotonNetwork.NetworkingClient.Each<IInRoomCallbacks>(c => c.OnPlayerPropertiesUpdate(this, changed)));
             return true;
         }
-
-        public override string ToString() => "#" + ActorNumber + " '" + NickName + "'";
     }
 
     public class RoomInfo
@@ -99,8 +86,6 @@ namespace Photon.Realtime
         public Hashtable CustomProperties { get; } = new Hashtable();
 
         internal RoomInfo(string name) { Name = name; }
-
-        public override string ToString() => "Room '" + Name + "' " + PlayerCount + "/" + MaxPlayers + (IsOpen ? " open" : " closed") + (IsVisible ? " visible" : " hidden");
     }
 
     public class Room : RoomInfo
@@ -155,68 +140,38 @@ namespace Photon.Realtime
         public bool IsOpen = true;
         public Hashtable CustomRoomProperties;
         public string[] CustomRoomPropertiesForLobby = new string[0];
-        public bool PublishUserId;
-        public int PlayerTtl;
-        public int EmptyRoomTtl;
-        public bool CleanupCacheOnLeave = true;
     }
-
-    public enum LobbyType { Default, SqlLobby, AsyncRandomLobby }
 
     public class TypedLobby
     {
-        public string Name;
-        public LobbyType Type;
         public static readonly TypedLobby Default = new TypedLobby();
         public TypedLobby() { }
-        public TypedLobby(string name, LobbyType type) { Name = name; Type = type; }
     }
 
-    public class TypedLobbyInfo : TypedLobby
-    {
-        public int PlayerCount;
-        public int RoomCount;
-    }
-
-    public class FriendInfo
-    {
-        public string UserId;
-        public bool IsOnline;
-        public string Room;
-    }
-
-    public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
+    public enum ReceiverGroup : byte { Others = 0 }
 
     public enum EventCaching : byte
     {
-        DoNotCache = 0, MergeCache = 1, ReplaceCache = 2, RemoveCache = 3, AddToRoomCache = 4,
-        AddToRoomCacheGlobal = 5, RemoveFromRoomCache = 6, RemoveFromRoomCacheForActorsLeft = 7
+        DoNotCache = 0, AddToRoomCache = 4, AddToRoomCacheGlobal = 5, RemoveFromRoomCache = 6
     }
 
     public class RaiseEventOptions
     {
         public static readonly RaiseEventOptions Default = new RaiseEventOptions();
         public EventCaching CachingOption;
-        public byte InterestGroup;
         public int[] TargetActors;
         public ReceiverGroup Receivers;
     }
 
     public enum DisconnectCause
     {
-        None, ExceptionOnConnect, DnsExceptionOnConnect, ServerAddressInvalid, Exception, ServerTimeout,
-        ClientTimeout, DisconnectByServerLogic, DisconnectByServerReasonUnknown, InvalidAuthentication,
-        CustomAuthenticationFailed, AuthenticationTicketExpired, MaxCcuReached, InvalidRegion,
-        OperationNotAllowedInCurrentState, DisconnectByClientLogic, DisconnectByOperationLimit,
-        DisconnectByDisconnectMessage, ApplicationQuit
+        Exception = 4, InvalidRegion = 13, DisconnectByClientLogic = 15
     }
 
     public enum ClientState
     {
-        PeerCreated, Authenticating, Authenticated, JoiningLobby, JoinedLobby, DisconnectingFromMasterServer,
-        ConnectingToGameServer, ConnectedToGameServer, Joining, Joined, Leaving, DisconnectingFromGameServer,
-        ConnectingToMasterServer, Disconnecting, Disconnected, ConnectedToMasterServer, ConnectingToNameServer,
-        ConnectedToNameServer, DisconnectingFromNameServer, ConnectWithFallbackProtocol
+        PeerCreated, JoiningLobby = 3, JoinedLobby, Joining = 8, Joined, ConnectingToMasterServer = 12,
+        Disconnected = 14, ConnectedToMasterServer, ConnectingToNameServer, ConnectedToNameServer
     }
 
     public class AppSettings
@@ -224,7 +179,6 @@ namespace Photon.Realtime
         public string AppIdRealtime = "stand-in-app";
         public string AppVersion = "";
         public string FixedRegion;
-        public bool UseNameServer = true;
         public bool IsBestRegion => string.IsNullOrEmpty(FixedRegion);
     }
 
@@ -233,16 +187,12 @@ namespace Photon.Realtime
         public string Code { get; }
         public int Ping { get; set; } = int.MaxValue;
         public Region(string code, int ping = int.MaxValue) { Code = code; Ping = ping; }
-        public override string ToString() => Code + " " + Ping + "ms";
     }
 
     public class RegionHandler
     {
         public List<Region> EnabledRegions { get; } = new List<Region>();
         public bool IsPinging { get; private set; }
-
-        public Region BestRegion => EnabledRegions.Where(r => r.Ping < int.MaxValue).OrderBy(r => r.Ping).FirstOrDefault();
-        public string SummaryToCache => BestRegion == null ? null : BestRegion.Code + ";" + BestRegion.Ping;
 
         // The pings (Stand.Cloud.Regions) arrive a few frames later, then onCompleteCallback runs.
         public bool PingMinimumOfRegions(Action<RegionHandler> onCompleteCallback, string previousSummary)
@@ -273,6 +223,7 @@ namespace Photon.Realtime
         void OnCustomAuthenticationFailed(string debugMessage);
     }
 
+    // The members Photon's callback interfaces have, so a plug-in class implements them as in the game.
     public interface ILobbyCallbacks
     {
         void OnJoinedLobby();
@@ -281,14 +232,15 @@ namespace Photon.Realtime
         void OnLobbyStatisticsUpdate(List<TypedLobbyInfo> lobbyStatistics);
     }
 
+    public class TypedLobbyInfo : TypedLobby
+    {
+    }
+
     public interface IMatchmakingCallbacks
     {
-        void OnFriendListUpdate(List<FriendInfo> friendList);
         void OnCreatedRoom();
-        void OnCreateRoomFailed(short returnCode, string message);
         void OnJoinedRoom();
         void OnJoinRoomFailed(short returnCode, string message);
-        void OnJoinRandomFailed(short returnCode, string message);
         void OnLeftRoom();
     }
 
@@ -299,11 +251,6 @@ namespace Photon.Realtime
         void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged);
         void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
         void OnMasterClientSwitched(Player newMasterClient);
-    }
-
-    public interface IOnEventCallback
-    {
-        void OnEvent(EventData photonEvent);
     }
 
     // One connection to the in-memory cloud. PhotonNetwork's own client is serviced every frame by
@@ -323,11 +270,10 @@ namespace Photon.Realtime
         public string CloudRegion { get; internal set; }
         public RegionHandler RegionHandler { get; private set; }
         public Room CurrentRoom { get; internal set; }
-        public Player LocalPlayer { get; } = new Player(-1, "", true) { UserId = "local" };
+        public Player LocalPlayer { get; } = new Player(-1, "", true);
         public bool IsConnected => State != ClientState.PeerCreated && State != ClientState.Disconnected;
         public bool IsConnectedAndReady => State == ClientState.ConnectedToNameServer || State == ClientState.ConnectedToMasterServer
             || State == ClientState.JoinedLobby || State == ClientState.Joined;
-        public bool InLobby => State == ClientState.JoinedLobby;
         public bool InRoom => CurrentRoom != null && State == ClientState.Joined;
 
         private sealed class Pending
@@ -391,13 +337,6 @@ namespace Photon.Realtime
                     Console.Error.WriteLine("[Photon] callback on " + target.GetType().Name + " failed: " + e);
                 }
             }
-        }
-
-        public bool ConnectUsingSettings(AppSettings appSettings)
-        {
-            AppId = appSettings.AppIdRealtime;
-            AppVersion = appSettings.AppVersion;
-            return string.IsNullOrEmpty(appSettings.FixedRegion) ? ConnectToNameServer() : ConnectToRegionMaster(appSettings.FixedRegion);
         }
 
         // Connects to the name server; the region list is asked for right after, as in Photon.
@@ -468,14 +407,6 @@ namespace Photon.Realtime
                 List<RoomInfo> rooms = Cloud.RoomsIn(CloudRegion);
                 Each<ILobbyCallbacks>(c => c.OnRoomListUpdate(rooms));
             });
-            return true;
-        }
-
-        public bool OpLeaveLobby()
-        {
-            if (State != ClientState.JoinedLobby) return false;
-            State = ClientState.ConnectedToMasterServer;
-            Later(1, () => Each<ILobbyCallbacks>(c => c.OnLeftLobby()));
             return true;
         }
 

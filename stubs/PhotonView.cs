@@ -12,26 +12,11 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllBufferedViaServer = 6 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute
     {
-    }
-
-    public struct PhotonMessageInfo
-    {
-        public Player Sender;
-        public PhotonView photonView;
-        public int SentServerTimestamp;
-        public double SentServerTime => SentServerTimestamp / 1000.0;
-
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
-        {
-            Sender = player;
-            SentServerTimestamp = timestamp;
-            photonView = view;
-        }
     }
 
     public class PhotonView : MonoBehaviour
@@ -40,7 +25,6 @@ namespace Photon.Pun
         internal Player owner;
         public int InstantiationId;
         public bool isRuntimeInstantiated;
-        public object[] InstantiationData;
         public int CreatorActorNr;
 
         public int ViewID
@@ -55,29 +39,13 @@ namespace Photon.Pun
             }
         }
 
-        // null for a room object (scene view or InstantiateRoomObject).
+        // null for a room object (scene view).
         public Player Owner => owner;
         public int OwnerActorNr => owner != null ? owner.ActorNumber : 0;
-        public bool IsRoomView => owner == null;
         public Player Controller => owner != null && owner.room != null ? owner : PhotonNetwork.MasterClient;
-        public int ControllerActorNr => Controller != null ? Controller.ActorNumber : 0;
 
         // Outside a room every view counts as this machine's.
         public bool IsMine => !PhotonNetwork.InRoom || Controller == PhotonNetwork.LocalPlayer;
-        public bool AmOwner => owner == PhotonNetwork.LocalPlayer;
-
-        public static PhotonView Get(Component component) => component.GetComponent<PhotonView>();
-        public static PhotonView Get(GameObject gameObj) => gameObj.GetComponent<PhotonView>();
-        public static PhotonView Find(int viewID) => PhotonNetwork.GetPhotonView(viewID);
-
-        public void TransferOwnership(Player newOwner)
-        {
-            owner = newOwner;
-            PhotonNetwork.RaiseEventInternal(210, new[] { ViewID, OwnerActorNr }, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
-        }
-
-        public void TransferOwnership(int newOwnerId) =>
-            TransferOwnership(PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.GetPlayer(newOwnerId) : null);
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
@@ -95,7 +63,7 @@ namespace Photon.Pun
                 if (buffered) Cloud.Cache.Add(sent);
                 Cloud.Record(sent);
             }
-            if (here) Invoke(methodName, parameters, PhotonNetwork.LocalPlayer);
+            if (here) Invoke(methodName, parameters);
         }
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)
@@ -103,7 +71,7 @@ namespace Photon.Pun
             if (targetPlayer == null) return;
             if (targetPlayer.IsLocal)
             {
-                Invoke(methodName, parameters, PhotonNetwork.LocalPlayer);
+                Invoke(methodName, parameters);
                 return;
             }
             if (!PhotonNetwork.InRoom) return;
@@ -111,7 +79,7 @@ namespace Photon.Pun
         }
 
         // Runs the [PunRPC] method of that name on every component of this object.
-        internal void Invoke(string methodName, object[] parameters, Player sender)
+        internal void Invoke(string methodName, object[] parameters)
         {
             parameters = parameters ?? new object[0];
             bool found = false;
@@ -127,7 +95,6 @@ namespace Photon.Pun
                 for (int i = 0; i < ps.Length; i++)
                 {
                     if (i < parameters.Length) args[i] = parameters[i];
-                    else if (ps[i].ParameterType == typeof(PhotonMessageInfo)) args[i] = new PhotonMessageInfo(sender, PhotonNetwork.ServerTimestamp, this);
                     else args[i] = ps[i].DefaultValue;
                 }
                 try
@@ -148,7 +115,7 @@ namespace Photon.Pun
             if (parameters.Length > ps.Length) return false;
             for (int i = parameters.Length; i < ps.Length; i++)
             {
-                if (ps[i].ParameterType != typeof(PhotonMessageInfo) && !ps[i].HasDefaultValue) return false;
+                if (!ps[i].HasDefaultValue) return false;
             }
             return true;
         }
@@ -188,14 +155,11 @@ namespace Photon.Pun
         public virtual void OnCustomAuthenticationFailed(string debugMessage) { }
         public virtual void OnJoinedLobby() { }
         public virtual void OnLeftLobby() { }
-        public virtual void OnRoomListUpdate(List<RoomInfo> roomList) { }
         public virtual void OnLobbyStatisticsUpdate(List<TypedLobbyInfo> lobbyStatistics) { }
-        public virtual void OnFriendListUpdate(List<FriendInfo> friendList) { }
+        public virtual void OnRoomListUpdate(List<RoomInfo> roomList) { }
         public virtual void OnCreatedRoom() { }
-        public virtual void OnCreateRoomFailed(short returnCode, string message) { }
         public virtual void OnJoinedRoom() { }
         public virtual void OnJoinRoomFailed(short returnCode, string message) { }
-        public virtual void OnJoinRandomFailed(short returnCode, string message) { }
         public virtual void OnLeftRoom() { }
         public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
@@ -206,14 +170,10 @@ namespace Photon.Pun
 
     public class PhotonTransformView : MonoBehaviourPun
     {
-        // Set by Teleport; the next serialization sends the pose as a jump.
-        public bool Teleported;
-
         public void Teleport(Vector3 newPosition, Quaternion newRotation)
         {
             transform.position = newPosition;
             transform.rotation = newRotation;
-            Teleported = true;
         }
     }
 }

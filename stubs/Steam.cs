@@ -7,7 +7,6 @@ namespace Steamworks
         public ulong Value;
 
         public static implicit operator SteamId(ulong value) => new SteamId { Value = value };
-        public static implicit operator ulong(SteamId id) => id.Value;
 
         public override string ToString() => Value.ToString();
     }

@@ -9,27 +9,26 @@ using Stand;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum HideFlags { HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
+    public enum FindObjectsInactive { Include = 1 }
 
     public class Object
     {
         static int nextId;
         readonly int id = ++nextId;
         string objectName = "";
-        internal bool dead;     // destroyed for good
+        internal bool gone;     // destroyed for good
         internal bool dying;    // Destroy called, takes effect at the end of the frame
         internal bool killing;  // being destroyed now (OnDisable/OnDestroy running)
 
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
-        public override bool Equals(object other) => other is Object o ? this == o : other == null && dead;
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && gone;
         public override int GetHashCode() => id;
 
-        static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.dead;
+        static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.gone;
         public static bool operator ==(Object a, Object b)
         {
             bool la = Alive(a), lb = Alive(b);
@@ -46,12 +45,7 @@ namespace UnityEngine
             if (t > 0f) Frames.Later(obj, Time.time + t);
             else if (!obj.dying) { obj.dying = true; Frames.pending.Add(obj); }
         }
-        public static void DestroyImmediate(Object obj) { if (Alive(obj)) Frames.Kill(obj); }
-        public static void DontDestroyOnLoad(Object target)
-        {
-            var go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.keep = true;
-        }
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -81,29 +75,17 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Find<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => First<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => First<T>(includeInactive);
-        public static T FindFirstObjectByType<T>() where T : Object => First<T>(false);
-        public static T FindAnyObjectByType<T>() where T : Object => First<T>(false);
-
-        static T First<T>(bool inactive) where T : Object
-        {
-            var all = Find<T>(inactive);
-            return all.Count > 0 ? all[0] : null;
-        }
 
         static List<T> Find<T>(bool inactive) where T : Object
         {
             var found = new List<T>();
             foreach (var go in Frames.objects)
             {
-                if (go.dead || (!inactive && !go.activeInHierarchy)) continue;
+                if (go.gone || (!inactive && !go.activeInHierarchy)) continue;
                 if (go is T g) found.Add(g);
                 foreach (var c in go.components)
                 {
-                    if (!c.dead && c is T t) found.Add(t);
+                    if (!c.gone && c is T t) found.Add(t);
                 }
             }
             return found;
@@ -115,18 +97,9 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true;
         internal bool asset;    // a prefab kept by Resources: outside the scene, no callbacks
-        internal bool keep;     // DontDestroyOnLoad
         public Transform transform { get; }
-        public GameObject gameObject => this;
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
-        public GameObject(string name, params Type[] components) : this(name, false)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
 
         GameObject(string name, bool asAsset)
         {
@@ -165,7 +138,7 @@ namespace UnityEngine
                 if (now == was) continue;
                 foreach (var c in g.components.ToArray())
                 {
-                    if (c is not MonoBehaviour b || b.dead) continue;
+                    if (c is not MonoBehaviour b || b.gone) continue;
                     if (now) b.Activated();
                     else b.Deactivated();
                 }
@@ -204,40 +177,13 @@ namespace UnityEngine
 
         public T GetComponent<T>()
         {
-            foreach (var c in components) if (!c.dead && c is T t) return t;
+            foreach (var c in components) if (!c.gone && c is T t) return t;
             return default;
-        }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in components) if (!c.dead && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
-            foreach (var c in components) if (!c.dead && c is T t) list.Add(t);
-            return list.ToArray();
-        }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            var all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
-        }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            foreach (var g in Tree())
-            {
-                if (!includeInactive && !g.activeInHierarchy && !g.asset) continue;
-                foreach (var c in g.components) if (!c.dead && c is T t) list.Add(t);
-            }
+            foreach (var c in components) if (!c.gone && c is T t) list.Add(t);
             return list.ToArray();
         }
         public T GetComponentInParent<T>()
@@ -249,7 +195,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         // Copies a hierarchy as Instantiate does: fields of every component are copied, references
         // to objects inside the copied hierarchy point at their copies; Awake/OnEnable run after.
@@ -266,14 +211,14 @@ namespace UnityEngine
             foreach (var g in root.Tree())
             {
                 if (!g.activeInHierarchy) continue;
-                foreach (var c in g.components.ToArray()) if (c is MonoBehaviour b && !b.dead) b.Activated();
+                foreach (var c in g.components.ToArray()) if (c is MonoBehaviour b && !b.gone) b.Activated();
             }
             return root;
         }
 
         static GameObject Copy(GameObject from, Transform parent, Dictionary<Object, Object> map, string name)
         {
-            var go = new GameObject(name, false) { active = from.active, tag = from.tag, layer = from.layer, hideFlags = from.hideFlags };
+            var go = new GameObject(name, false) { active = from.active };
             map[from] = go;
             map[from.transform] = go.transform;
             go.transform.localPosition = from.transform.localPosition;
@@ -282,7 +227,7 @@ namespace UnityEngine
             if (parent != null) go.transform.SetParent(parent, false);
             foreach (var c in from.components)
             {
-                if (c is Transform || c.dead) continue;
+                if (c is Transform || c.gone) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
                 copy.go = go;
                 if (c is Behaviour b) ((Behaviour)copy).on = b.on;
@@ -331,17 +276,9 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public bool CompareTag(string tag) => go.tag == tag;
     }
 
     public class Transform : Component, IEnumerable
@@ -354,10 +291,8 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => above; set => SetParent(value, true); }
+        public Transform parent => above;
         public Transform root => above == null ? this : above.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Vector3 position
@@ -371,11 +306,6 @@ namespace UnityEngine
             set => localRotation = above == null ? value : Quaternion.Inverse(above.rotation) * value;
         }
         public Vector3 lossyScale => above == null ? localScale : Vector3.Scale(above.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         static Vector3 Divide(Vector3 v, Vector3 s) => new Vector3(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0);
 
@@ -402,47 +332,16 @@ namespace UnityEngine
             above?.children.Remove(this);
             above = null;
         }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-        public bool IsChildOf(Transform p)
-        {
-            for (var t = this; t != null; t = t.above) if (t == p) return true;
-            return false;
-        }
-        public Transform Find(string n)
-        {
-            foreach (var c in children) if (c.gameObject.name == n) return c;
-            return null;
-        }
     }
 
     public class Behaviour : Component
     {
         internal bool on = true;
-        public bool enabled
-        {
-            get => on;
-            set
-            {
-                if (on == value) return;
-                on = value;
-                if (this is MonoBehaviour b && b.awoken && go != null && go.activeInHierarchy && !dead)
-                {
-                    if (value) b.Call(b.Hooks.OnEnable);
-                    else b.Call(b.Hooks.OnDisable);
-                }
-            }
-        }
-        public bool isActiveAndEnabled => on && go != null && go.activeInHierarchy && !dead;
+        public bool isActiveAndEnabled => on && go != null && go.activeInHierarchy && !gone;
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public class YieldInstruction { }
@@ -452,8 +351,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -487,13 +384,6 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     // A running coroutine: a stack of enumerators (a yielded IEnumerator runs nested and the outer
     // one resumes when it ends) and what the top one waits for.
     public sealed class Coroutine : YieldInstruction
@@ -510,8 +400,6 @@ namespace UnityEngine
             this.owner = owner;
             stack.Push(routine);
         }
-
-        internal bool Runs(IEnumerator routine) => stack.Contains(routine);
 
         internal bool Ready => !done && Time.frameCount >= frame && (until < 0f || Time.time >= until) && (other == null || other.done);
 
@@ -623,7 +511,7 @@ namespace UnityEngine
             {
                 awoken = true;
                 Call(Hooks.Awake);
-                if (dead || dying) return;
+                if (gone || dying) return;
             }
             if (on) Call(Hooks.OnEnable);
         }
@@ -637,7 +525,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (go == null || !go.activeInHierarchy || dead)
+            if (go == null || !go.activeInHierarchy || gone)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
                 return null;
@@ -649,15 +537,9 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in routines.ToArray()) if (c.Runs(routine)) c.Stop();
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in routines.ToArray()) c.Stop();
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -14,7 +14,6 @@ namespace Stand
         public string Text;
         public Rect Screen;
         public Color Color;
-        public override string ToString() => $"\"{Text}\" at {Screen}";
     }
 
     public static class Frames
@@ -24,8 +23,6 @@ namespace Stand
         static readonly List<(Object obj, float at)> timed = new List<(Object, float)>();
         static readonly List<Event> queued = new List<Event>();
         static readonly HashSet<KeyCode> pressNext = new HashSet<KeyCode>(), holding = new HashSet<KeyCode>();
-        static bool clickNext;
-        static string typedNext = "";
         static Vector2 mouse;   // GUI convention, top left origin
         static List<Drawn> texts = new List<Drawn>();
 
@@ -34,7 +31,6 @@ namespace Stand
 
         public static string DataPath
         {
-            get => Application.persistentDataPath;
             set
             {
                 System.IO.Directory.CreateDirectory(value);
@@ -44,14 +40,7 @@ namespace Stand
 
         public static SystemLanguage SystemLanguage
         {
-            get => Application.systemLanguage;
             set => Application.systemLanguage = value;
-        }
-
-        public static void SetScreen(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
         }
 
         public static void Press(KeyCode key)
@@ -70,33 +59,21 @@ namespace Stand
 
         public static void Click(float x, float y)
         {
-            clickNext = true;
             mouse = new Vector2(x, y);
-            queued.Add(new Event { type = EventType.MouseDown, screen = mouse, clickCount = 1 });
-            queued.Add(new Event { type = EventType.MouseUp, screen = mouse, clickCount = 1 });
+            queued.Add(new Event { type = EventType.MouseDown, screen = mouse });
+            queued.Add(new Event { type = EventType.MouseUp, screen = mouse });
         }
 
         public static void Type(string text)
         {
-            typedNext += text;
             foreach (char c in text)
             {
                 if (c == '\b') queued.Add(new Event { type = EventType.KeyDown, keyCode = KeyCode.Backspace, screen = mouse });
-                else if (c == '\n') queued.Add(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, screen = mouse });
                 else queued.Add(new Event { type = EventType.KeyDown, character = c, screen = mouse });
             }
         }
 
         public static bool Shown(string part) => texts.Exists(d => d.Text.Contains(part));
-
-        public static Vector2 Where(string part)
-        {
-            foreach (var d in texts)
-            {
-                if (d.Text.Contains(part)) return d.Screen.center;
-            }
-            throw new InvalidOperationException($"No drawn text contains \"{part}\". Drawn: " + string.Join(" | ", texts.ConvertAll(d => d.Text)));
-        }
 
         public static void Run(float seconds, float dt = 1 / 60f)
         {
@@ -110,7 +87,7 @@ namespace Stand
             Time.frameCount++;
             Time.unscaledDeltaTime = dt;
             Time.unscaledTime += dt;
-            Time.deltaTime = dt * Time.timeScale;
+            Time.deltaTime = dt;
             Time.time += Time.deltaTime;
             RollInput();
             var events = new List<Event>(queued);
@@ -140,7 +117,7 @@ namespace Stand
             {
                 foreach (var c in b.routines.ToArray())
                 {
-                    if (c.Ready && !b.dead) c.Advance();
+                    if (c.Ready && !b.gone) c.Advance();
                 }
             }
             foreach (var b in Behaviours())
@@ -149,11 +126,7 @@ namespace Stand
             }
 
             Gui(new Event { type = EventType.Layout, screen = mouse }, null);
-            foreach (var e in events)
-            {
-                Gui(e, null);
-                if (e.rawType == EventType.MouseUp) GUIUtility.hotControl = 0;
-            }
+            foreach (var e in events) Gui(e, null);
             var drawn = new List<Drawn>();
             Gui(new Event { type = EventType.Repaint, screen = mouse }, drawn);
             texts = drawn;
@@ -161,40 +134,13 @@ namespace Stand
             Flush();
         }
 
-        // Destroys every object now, forgets queued input, drawn texts and sounds. Time runs on.
-        public static void Reset()
-        {
-            foreach (var go in objects.ToArray())
-            {
-                if (go.transform.parent == null) Kill(go);
-            }
-            foreach (var go in objects.ToArray()) Kill(go);
-            Flush();
-            timed.Clear();
-            queued.Clear();
-            pressNext.Clear();
-            holding.Clear();
-            clickNext = false;
-            typedNext = "";
-            Input.down.Clear();
-            Input.held.Clear();
-            Input.up.Clear();
-            texts = new List<Drawn>();
-            Sounds.Clear();
-            GUIUtility.hotControl = 0;
-            GUIUtility.keyboardControl = 0;
-            GUI.Forget();
-        }
-
         static void RollInput()
         {
             Input.down.Clear();
-            Input.up.Clear();
             foreach (var k in new List<KeyCode>(Input.held))
             {
                 if (holding.Contains(k)) continue;
                 Input.held.Remove(k);
-                Input.up.Add(k);
             }
             foreach (var k in pressNext)
             {
@@ -202,21 +148,11 @@ namespace Stand
                 Input.held.Add(k);
             }
             pressNext.Clear();
-            if (clickNext)
-            {
-                Input.down.Add(KeyCode.Mouse0);
-                Input.up.Add(KeyCode.Mouse0);
-                clickNext = false;
-            }
-            Input.inputString = typedNext;
-            typedNext = "";
-            Input.mousePosition = new Vector3(mouse.x, Screen.height - mouse.y, 0);
         }
 
         // One OnGUI pass of one event through every behaviour that has OnGUI.
         static void Gui(Event e, List<Drawn> record)
         {
-            e.rawType = e.type;
             foreach (var b in Behaviours())
             {
                 if (b.Hooks.OnGUI == null || !Live(b)) continue;
@@ -226,17 +162,17 @@ namespace Stand
             }
         }
 
-        static bool Live(MonoBehaviour b) => !b.dead && b.awoken && b.on && b.gameObject.activeInHierarchy;
+        static bool Live(MonoBehaviour b) => !b.gone && b.awoken && b.on && b.gameObject.activeInHierarchy;
 
         static List<MonoBehaviour> Behaviours()
         {
             var list = new List<MonoBehaviour>();
             foreach (var go in objects.ToArray())
             {
-                if (go.dead || !go.activeInHierarchy) continue;
+                if (go.gone || !go.activeInHierarchy) continue;
                 foreach (var c in go.components)
                 {
-                    if (c is MonoBehaviour b && !b.dead) list.Add(b);
+                    if (c is MonoBehaviour b && !b.gone) list.Add(b);
                 }
             }
             return list;
@@ -257,7 +193,7 @@ namespace Stand
         // Destroys at once: OnDisable then OnDestroy on every behaviour of the object and its children.
         internal static void Kill(Object obj)
         {
-            if (obj.dead || obj.killing) return;
+            if (obj.gone || obj.killing) return;
             obj.killing = true;
             if (obj is GameObject go)
             {
@@ -268,7 +204,7 @@ namespace Stand
                     g.killing = true;
                     foreach (var c in g.components.ToArray())
                     {
-                        if (c is MonoBehaviour b && !b.dead)
+                        if (c is MonoBehaviour b && !b.gone)
                         {
                             b.StopAllCoroutines();
                             if (b.awoken && b.on && active) b.Call(b.Hooks.OnDisable);
@@ -279,13 +215,13 @@ namespace Stand
                 {
                     foreach (var c in g.components.ToArray())
                     {
-                        if (c is MonoBehaviour b && !b.dead && b.awoken) b.Call(b.Hooks.OnDestroy);
+                        if (c is MonoBehaviour b && !b.gone && b.awoken) b.Call(b.Hooks.OnDestroy);
                     }
                 }
                 foreach (var g in tree)
                 {
-                    foreach (var c in g.components) c.dead = true;
-                    g.dead = true;
+                    foreach (var c in g.components) c.gone = true;
+                    g.gone = true;
                     objects.Remove(g);
                 }
                 go.transform.Detach();
@@ -307,10 +243,10 @@ namespace Stand
                         b.Call(b.Hooks.OnDestroy);
                     }
                 }
-                comp.dead = true;
+                comp.gone = true;
                 comp.gameObject?.components.Remove(comp);
             }
-            obj.dead = true;
+            obj.gone = true;
         }
     }
 }

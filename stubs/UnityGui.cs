@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): immediate-mode GUI - GUI, GUIUtility, GUIStyle,
-// GUISkin, GUIContent and Event. Controls answer the events Stand.Frames sends; during Repaint
-// the texts are recorded in screen pixels (after GUI.matrix, windows, groups and scroll views).
+// GUIContent and Event. Controls answer the events Stand.Frames sends; during Repaint
+// the texts are recorded in screen pixels (after GUI.matrix, windows and scroll views).
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -8,35 +8,21 @@ using Stand;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-    public enum FocusType { Native = 0, Keyboard = 1, Passive = 2 }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextClipping { Overflow, Clip }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+    public enum FocusType { Keyboard = 1, Passive = 2 }
+    public enum ScaleMode { StretchToFill }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { UpperLeft, MiddleLeft = 3, MiddleCenter, MiddleRight }
+    public enum TextClipping { Clip = 1 }
 
     public sealed class Event
     {
         internal Vector2 screen;    // pointer in screen pixels, top left origin
         public EventType type { get; set; }
-        public EventType rawType { get; internal set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public int button { get; set; }
-        public int clickCount { get; set; }
-        public Vector2 delta { get; set; }
-        public bool shift => false;
-        public bool alt => false;
-        public bool control => false;
-        public bool isMouse => rawType <= EventType.MouseDrag;
-        public bool isKey => rawType == EventType.KeyDown || rawType == EventType.KeyUp;
         // In the current GUI space; outside the current clip area it is far away, so nothing there is hit.
-        public Vector2 mousePosition
-        {
-            get => GUI.Local(screen);
-            set => screen = GUIUtility.GUIToScreenPoint(value);
-        }
+        public Vector2 mousePosition => GUI.Local(screen);
         public static Event current { get; set; }
         public void Use() => type = EventType.Used;
     }
@@ -44,56 +30,30 @@ namespace UnityEngine
     public sealed class GUIContent
     {
         public string text;
-        public Texture image;
-        public string tooltip = "";
-        public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
-        public GUIContent(Texture image) { text = ""; this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
         public static GUIContent none { get; } = new GUIContent("");
     }
 
     public class GUIStyleState
     {
         public Color textColor = Color.black;
-        public Texture2D background;
-        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background };
     }
 
     public class GUIStyle
     {
         static readonly Regex Tags = new Regex("</?(b|i|color|size|material|quad)(=[^>]*)?>");
-        public string name = "";
-        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
-        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
-        public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
+        public GUIStyleState normal = new GUIStyleState();
+        public RectOffset padding = new RectOffset();
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap, richText, stretchWidth = true, stretchHeight;
+        public bool wordWrap, richText;
         public TextClipping clipping;
-        public ImagePosition imagePosition;
         public float fixedWidth, fixedHeight;
-        public Vector2 contentOffset;
 
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other)
-        {
-            name = other.name;
-            normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = Copy(other.border); margin = Copy(other.margin); padding = Copy(other.padding); overflow = Copy(other.overflow);
-            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
-            clipping = other.clipping; imagePosition = other.imagePosition;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; contentOffset = other.contentOffset;
-        }
 
-        static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
-
-        public static GUIStyle none { get; } = new GUIStyle { name = "none" };
-        public static implicit operator GUIStyle(string styleName) => GUI.skin.Find(styleName);
+        public static GUIStyle none { get; } = new GUIStyle();
 
         int Size => fontSize > 0 ? fontSize : 13;
         public float lineHeight => Size * 1.3f;
@@ -129,11 +89,6 @@ namespace UnityEngine
             return count * lineHeight + padding.vertical;
         }
 
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            minWidth = maxWidth = CalcSize(content).x;
-        }
-
         // Lines a text takes when wrapped at words (wide characters may break anywhere).
         int Wrap(string line, float avail)
         {
@@ -160,52 +115,11 @@ namespace UnityEngine
         }
     }
 
-    public sealed class GUISkin : Object
-    {
-        public GUIStyle label, button, box, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, horizontalScrollbar, scrollView;
-
-        internal static readonly GUISkin Default = Make();
-
-        static GUISkin Make()
-        {
-            GUIStyle S(string n, int pad, bool wrap = false, TextAnchor a = TextAnchor.UpperLeft)
-            {
-                var s = new GUIStyle { name = n, wordWrap = wrap, richText = true, alignment = a, padding = new RectOffset(pad, pad, pad, pad) };
-                s.normal.textColor = s.hover.textColor = s.active.textColor = s.focused.textColor = Color.white;
-                return s;
-            }
-            return new GUISkin
-            {
-                name = "Default",
-                label = S("label", 2, true), button = S("button", 4, false, TextAnchor.MiddleCenter),
-                box = S("box", 4, true, TextAnchor.UpperCenter), textField = S("textfield", 3), textArea = S("textarea", 3, true),
-                toggle = S("toggle", 2), window = S("window", 8, false, TextAnchor.UpperCenter),
-                horizontalSlider = S("horizontalslider", 0), horizontalSliderThumb = S("horizontalsliderthumb", 0),
-                verticalScrollbar = S("verticalscrollbar", 0), horizontalScrollbar = S("horizontalscrollbar", 0), scrollView = S("scrollview", 0),
-            };
-        }
-
-        public GUIStyle FindStyle(string styleName) => Find(styleName);
-        internal GUIStyle Find(string n)
-        {
-            foreach (var s in new[] { label, button, box, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, horizontalScrollbar, scrollView })
-            {
-                if (string.Equals(s.name, n, StringComparison.OrdinalIgnoreCase)) return s;
-            }
-            return GUIStyle.none;
-        }
-    }
-
     public static class GUIUtility
     {
-        public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         public static int GetControlID(FocusType focus) => GUI.NextId();
         public static int GetControlID(FocusType focus, Rect position) => GUI.NextId();
-        public static int GetControlID(int hint, FocusType focus) => GUI.NextId();
-        public static int GetControlID(int hint, FocusType focus, Rect position) => GUI.NextId();
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.Screen(guiPoint);
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.matrix.inverse.MultiplyPoint3x4(screenPoint) - (Vector3)GUI.Origin;
     }
 
     public static class GUI
@@ -223,21 +137,11 @@ namespace UnityEngine
         static string nextName, wantFocus;
         static int owner, counter;
         static List<Drawn> record;
-        static GUISkin currentSkin;
 
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
-        public static int depth { get; set; }
-        public static string tooltip { get; set; } = "";
-        public static GUISkin skin
-        {
-            get => currentSkin ?? GUISkin.Default;
-            set => currentSkin = value;
-        }
 
         // Start of one behaviour's OnGUI call: state back to defaults as in Unity.
         internal static void Begin(int ownerId, List<Drawn> drawn)
@@ -247,18 +151,9 @@ namespace UnityEngine
             record = drawn;
             areas.Clear();
             matrix = Matrix4x4.identity;
-            color = backgroundColor = contentColor = Color.white;
+            color = contentColor = Color.white;
             enabled = true;
-            changed = false;
-            currentSkin = null;
             nextName = null;
-        }
-
-        internal static void Forget()
-        {
-            named.Clear();
-            nextName = wantFocus = null;
-            areas.Clear();
         }
 
         internal static int NextId()
@@ -321,58 +216,15 @@ namespace UnityEngine
             record.Add(new Drawn { Text = (style ?? GUIStyle.none).Plain(text), Screen = s, Color = c });
         }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content?.text, skin.label);
-        public static void Label(Rect position, Texture image) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text, style);
         public static void Label(Rect position, string text, GUIStyle style)
         {
             GUIUtility.GetControlID(FocusType.Passive);
             Text(position, text, style);
         }
 
-        public static void Box(Rect position, string text) => Label(position, text, skin.box);
-        public static void Box(Rect position, GUIContent content) => Label(position, content?.text, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Label(position, text, style);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text, style);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Edit(position, text, maxLength, style);
 
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content?.text, skin.button);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content?.text, style);
-        // True on a mouse down inside (Unity answers on the matching mouse up; a click sends both).
-        public static bool Button(Rect position, string text, GUIStyle style)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive, position);
-            var e = E;
-            if (e.type == EventType.MouseDown && Hit(position))
-            {
-                GUIUtility.hotControl = id;
-                e.Use();
-                changed = true;
-                return true;
-            }
-            if (e.type == EventType.MouseUp && GUIUtility.hotControl == id)
-            {
-                GUIUtility.hotControl = 0;
-                e.Use();
-            }
-            Text(position, text, style);
-            return false;
-        }
-
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, text, skin.toggle);
-        public static bool Toggle(Rect position, bool value, GUIContent content) => Toggle(position, value, content?.text, skin.toggle);
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => Toggle(position, value, content?.text, style);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Button(position, text, style) ? !value : value;
-
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Edit(position, text, maxLength, style, false);
-        public static string TextArea(Rect position, string text) => Edit(position, text, -1, skin.textArea, true);
-        public static string TextArea(Rect position, string text, GUIStyle style) => Edit(position, text, -1, style, true);
-
-        static string Edit(Rect position, string text, int maxLength, GUIStyle style, bool multiline)
+        static string Edit(Rect position, string text, int maxLength, GUIStyle style)
         {
             text ??= "";
             int id = GUIUtility.GetControlID(FocusType.Keyboard, position);
@@ -384,53 +236,20 @@ namespace UnityEngine
             }
             else if (e.type == EventType.KeyDown && GUIUtility.keyboardControl == id && enabled)
             {
-                char c = e.keyCode == KeyCode.Return && multiline ? '\n' : e.character;
+                char c = e.character;
                 if (e.keyCode == KeyCode.Backspace)
                 {
                     if (text.Length > 0) text = text.Substring(0, text.Length - 1);
-                    changed = true;
                     e.Use();
                 }
-                else if (c != '\0' && (!char.IsControl(c) || (multiline && c == '\n')))
+                else if (c != '\0' && !char.IsControl(c))
                 {
-                    if (maxLength < 0 || text.Length < maxLength)
-                    {
-                        text += c;
-                        changed = true;
-                    }
+                    if (maxLength < 0 || text.Length < maxLength) text += c;
                     e.Use();
                 }
             }
             Text(position, text, style);
             return text;
-        }
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
-            => HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive, position);
-            var e = E;
-            float At() => leftValue + (rightValue - leftValue) * Mathf.Clamp01((e.mousePosition.x - position.x) / position.width);
-            if (e.type == EventType.MouseDown && Hit(position))
-            {
-                GUIUtility.hotControl = id;
-                value = At();
-                changed = true;
-                e.Use();
-            }
-            else if (e.type == EventType.MouseDrag && GUIUtility.hotControl == id)
-            {
-                value = At();
-                changed = true;
-                e.Use();
-            }
-            else if (e.type == EventType.MouseUp && GUIUtility.hotControl == id)
-            {
-                GUIUtility.hotControl = 0;
-                e.Use();
-            }
-            return value;
         }
 
         public static void SetNextControlName(string name) => nextName = name;
@@ -452,16 +271,8 @@ namespace UnityEngine
             return "";
         }
 
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, float borderRadius) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, Vector4 borderRadiuses) { }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text, skin.window);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content?.text, skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style) => Window(id, clientRect, func, title?.text, style);
         // Calls the window function at once with the window's origin pushed.
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
@@ -484,31 +295,14 @@ namespace UnityEngine
         {
             if (E.type == EventType.MouseDown && Hit(position)) E.Use();
         }
-        public static void DragWindow() { }
 
-        public static void BeginGroup(Rect position) => Push(position.position, position);
-        public static void EndGroup() => Pop();
-
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
-            => BeginScrollView(position, scrollPosition, viewRect, false, false, skin.horizontalScrollbar, skin.verticalScrollbar);
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
-            => BeginScrollView(position, scrollPosition, viewRect, alwaysShowHorizontal, alwaysShowVertical, skin.horizontalScrollbar, skin.verticalScrollbar);
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
-            => BeginScrollView(position, scrollPosition, viewRect, false, false, horizontalScrollbar, verticalScrollbar);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
         {
-            var e = E;
-            if (e.type == EventType.ScrollWheel && Hit(position))
-            {
-                scrollPosition += e.delta * 20f;
-                e.Use();
-            }
             scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0, Math.Max(0, viewRect.width - position.width));
             scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0, Math.Max(0, viewRect.height - position.height));
             Push(position.position - scrollPosition - viewRect.position, position);
             return scrollPosition;
         }
         public static void EndScrollView() => Pop();
-        public static void EndScrollView(bool handleScrollWheel) => Pop();
     }
 }

@@ -5,7 +5,6 @@ namespace UnityEngine.Localization
     public class LocalizedString
     {
         public string text;
-        public LocalizedString() { }
         public LocalizedString(string text) { this.text = text; }
         public string GetLocalizedString() => text;
     }
@@ -14,7 +13,6 @@ namespace UnityEngine.Localization
     {
         public string Code;
         public LocaleIdentifier(string code) { Code = code; }
-        public override string ToString() => Code;
     }
 
     public class Locale : ScriptableObject

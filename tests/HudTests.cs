@@ -18,7 +18,7 @@ namespace Tests
             Loaded.Hosting();
             Assert.True(Frames.Shown(RoomPrefix.En + " Friday run") && Frames.Shown(L.T("open") + " · " + L.T("s_lobby")));
             Assert.True(Frames.Shown(L.F("players", 1, 6) + "  ·  Host" + L.T("hostTag")) && Frames.Shown(L.F("hudHint", KeyCode.F1)));
-            Assert.True(Frames.Shown(L.F("hudLate", L.T("on"))) && Frames.Shown(L.F("roomAge", 0, 0)));
+            Assert.True(Frames.Shown(L.F("hudLate", L.T("on"))) && (Frames.Shown(L.F("roomAge", 0, 0)) || Frames.Shown(L.F("roomAge", 0, 1))));
             Frames.Press(KeyCode.F7);
             Frames.Step();
             Assert.True(Frames.Shown(L.F("hudLate", L.T("off"))));

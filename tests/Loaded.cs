@@ -1,9 +1,11 @@
 /*
  * The plug-in as the game has it: loaded once per test run through BepInEx's stand-in, with the
- * game booted. Fresh puts the game back on the main menu with the default settings before a test;
+ * game booted. Fresh puts the game back on the main menu with the default settings, a closed sheet
+ * and an empty lobby before a test;
  * Hosting hosts a room through the sheet's host flow; ClickOn clicks a text on screen.
  */
 using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
 using LateJoin;
 using Stand;
@@ -25,7 +27,10 @@ namespace Tests
                 Loader.Load<Plugin>();
                 loaded = true;
             }
+            // The sheet back on its first tab, and no save list left half read.
             Panel.Open = false;
+            typeof(Panel).GetField("tab", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Panel.Instance, 0);
+            Saves.Loading = false;
             Lobby.Regions.Clear();
             Lobby.Rooms.Clear();
             Lobby.RoomsAt = -1;

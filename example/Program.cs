@@ -1,8 +1,8 @@
 /*
  * The start: plays the host's part. BepInEx's stand-in loads the plug-in as the game's loader does,
  * then the game runs: a room is hosted from the menu, the run starts, a level loads and a remote
- * player enters mid-level. Prints the plug-in's log (as it goes), the RPCs and events sent to that
- * player alone and the text on screen.
+ * player enters mid-level. Prints the config file and the patched members, the plug-in's log (as it
+ * goes), the RPCs and events sent to that player alone and the text on screen.
  */
 using System;
 using System.Linq;
@@ -11,6 +11,20 @@ using Stand;
 Game.Boot();
 Loader.Load<LateJoin.Plugin>();
 Frames.Run(0.5f);
+
+// What loading left behind: the config file with every entry, and the patched members.
+string cfg = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, LateJoin.Plugin.Guid + ".cfg");
+Console.WriteLine("Config file " + cfg + ":");
+foreach (var line in System.IO.File.ReadAllLines(cfg).Where(l => l.StartsWith("[") || l.Contains(" = ")))
+{
+    Console.WriteLine("  " + line);
+}
+Console.WriteLine("Patched by " + LateJoin.Plugin.Guid + ":");
+foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
+{
+    Console.WriteLine("  " + method.DeclaringType.Name + "." + method.Name);
+}
+Console.WriteLine();
 
 // The host opens the sheet (F1), names a public room on its host tab and creates it.
 Frames.Press(UnityEngine.KeyCode.F1);

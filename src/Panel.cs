@@ -613,7 +613,8 @@ namespace LateJoin
             {
                 languageOpen = !languageOpen;
             }
-            if (languageOpen)
+            // Draw the rows counted above; a header click shows or hides the list from the next pass.
+            if (rows > 1)
             {
                 PickLanguage(RowAt(group, 1, heights), "auto", L.T("langAuto"), current);
                 for (int i = 0; i < L.Languages.Length; i++)

@@ -58,7 +58,13 @@ namespace Tests
             Frames.Step();
             Assert.Equal(7.5f, Plugin.SettleSeconds.Value);
 
+            // The engine logs what OnGUI throws and goes on, so the click is checked in the log.
+            var log = new StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(log);
             Loaded.ClickOn(L.T("language"));
+            System.Console.SetOut(console);
+            Assert.DoesNotContain("Exception", log.ToString());
             Frames.Run(0.2f);
             Loaded.ClickOn("Español");
             Assert.Equal("es", Plugin.Language.Value);

@@ -386,6 +386,7 @@ internal static class LoadData
         {
             Rows.Clear();
             Marks.Clear();
+            StuckLogged.Clear();
             Walks.Clear();
             InGame.Clear();
             LoadAct.Forced.Clear();

@@ -7,9 +7,6 @@
  * of Tr can read them. Every language keeps the same keys in the same order; {0}, {1} and {2} mark
  * values filled in per message.
  */
-using BepInEx.Configuration;
-using UnityEngine;
-
 namespace LateJoin
 {
     internal static partial class Tr

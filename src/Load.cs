@@ -341,7 +341,7 @@ internal static class LoadData
 
     /// <summary>Green for the same version as ours, yellow for any other.</summary>
     internal static Color VersionColor(string version) =>
-        version == "0.1.0" ? Gfx.Green : Gfx.Yellow;
+        version == Plugin.Version ? Gfx.Green : Gfx.Yellow;
 
     internal static string VersionLabel(string version) => "v" + version;
 
@@ -354,16 +354,14 @@ internal static class LoadData
         // The registered ids ride along with the version.
         Hashtable properties = new()
         {
-            { ModKey, "0.1.0" },
-            { "ljp", Content.RegisteredIds() }
+            { ModKey, Plugin.Version },
+            { Content.Key, Content.RegisteredIds() }
         };
         // These keys are added only when true and are otherwise absent from this update.
         if (Author.LocalIsPink)
             properties["ljP"] = "1";
         if (Author.LocalIsAuthor)
             properties["ljA"] = "1";
-        // The version sent here must match the literal VersionColor compares against, or every
-        // player, this one included, shows yellow.
         PhotonNetwork.LocalPlayer.SetCustomProperties(properties);
     }
 
@@ -397,7 +395,6 @@ internal static class LoadData
             return;
         }
 
-        // On screen while the level loads, and at the start until the game's intro is done.
         var state = GameDirector.instance.currentState;
         // On screen while the level loads, and in Start until LoadingUI's intro has finished.
         OnScreen = state == GameDirector.gameState.Load ||
@@ -426,7 +423,7 @@ internal static class LoadData
                     {
                         done = 4;
                         if (avatar.levelAnimationCompleted)
-                            done = 5;
+                            done = Steps;
                     }
                 }
             }
@@ -438,7 +435,7 @@ internal static class LoadData
                 // Once a player has counted as moving he stays at 5 until the tracking is reset;
                 // falling below step 4 drops his movement count.
                 if (InGame.Contains(player.ActorNumber))
-                    done = 5;
+                    done = Steps;
                 else
                 {
                     var place = avatar.transform.position;
@@ -457,7 +454,7 @@ internal static class LoadData
                             // Setting the avatar's flag keeps ForceRun from sending its intro
                             // again.
                             avatar.levelAnimationCompleted = true;
-                            done = 5;
+                            done = Steps;
                             Plugin.Log.LogInfo($"{player.NickName} is moving about, so the intro is taken as finished.");
                         }
                     }
@@ -467,8 +464,8 @@ internal static class LoadData
                 Walks.Remove(player.ActorNumber);
 
             // Past the start, only the host keeps tracking remote players; all else counts as done.
-            if (joining && done < 5 && (player.IsLocal || !PhotonNetwork.IsMasterClient))
-                done = 5;
+            if (joining && done < Steps && (player.IsLocal || !PhotonNetwork.IsMasterClient))
+                done = Steps;
 
             // Since resets on every step change while First stays fixed, so the log shows time
             // since first seen in the room.
@@ -489,7 +486,7 @@ internal static class LoadData
             var stillFor = Time.unscaledTime - seen.Since;
             // Stillness is timed from the last step change: changed at t=100, checked at t=113,
             // stillFor is 13, past StuckAfter, so the row is Stuck.
-            var complete = done >= 5;
+            var complete = done >= Steps;
 
             // Log a player who has sat on one step for long, at most every 20 seconds.
             if (!complete && stillFor >= 20f && PhotonNetwork.IsMasterClient)

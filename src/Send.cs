@@ -370,11 +370,11 @@ namespace LateJoin
         {
             PlayerAvatar avatar = null;
             // Unscaled time keeps the 90 second limit independent of the game's time scale.
-            var until = UnityEngine.Time.unscaledTime + 90f;
+            var until = Time.unscaledTime + 90f;
 
             // Polls every half second and stops early when the joiner leaves; the avatar is taken
             // only once its health view exists and healthSet is true.
-            while (Net.PlayerStillHere(joiner) && UnityEngine.Time.unscaledTime < until)
+            while (Net.PlayerStillHere(joiner) && Time.unscaledTime < until)
             {
                 var candidate = SemiFunc.PlayerAvatarGetFromPhotonPlayer(joiner);
 
@@ -411,12 +411,12 @@ namespace LateJoin
             // with 30 of 150 it becomes 1. A dead avatar keeps its health.
             int health = avatar.deadSet ? ph.health : Mathf.Clamp(ph.health + (real - ph.maxHealth), 1, real);
             // Holds the old maximum for the log line below.
-            int realMax = ph.maxHealth;
+            int oldMax = ph.maxHealth;
 
             // Sent to all clients through the health view itself, not only to the joiner.
             ph.photonView.RPC(nameof(PlayerHealth.UpdateHealthRPC), RpcTarget.All, health, real, false, false);
 
-            Plugin.Say($"Handover {joiner.NickName}: maximum health corrected from {realMax} to {real}.");
+            Plugin.Say($"Handover {joiner.NickName}: maximum health corrected from {oldMax} to {real}.");
         }
 
         // Sends each other avatar's finished loading animation to the joiner,

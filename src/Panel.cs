@@ -224,15 +224,15 @@ namespace LateJoin
             {
                 // Starts 12 px past the sheet's right edge (window.xMax minus Pad) and reserves
                 // 720 px for the panel.
-                float callX = window.xMax - Pad + 12;
-                if (callX + 720 > screenW - 8)
+                float panelX = window.xMax - Pad + 12;
+                if (panelX + 720 > screenW - 8)
                 {
                     // Flips to the left of the sheet, but never closer than 8 px to the screen
                     // edge: with screenW 1440, window.x 490 and width 460, the right side needs
                     // 1662 px, so the panel goes to max(8, -222) = 8 and overlaps the sheet.
-                    callX = Mathf.Max(8, window.x + Pad - 12 - 720);
+                    panelX = Mathf.Max(8, window.x + Pad - 12 - 720);
                 }
-                LoadPanel.DrawBig(screenW, callX, window.y + Pad);
+                LoadPanel.DrawBig(screenW, panelX, window.y + Pad);
             }
             // Restores colour and matrix so other OnGUI code is neither scaled nor faded.
             GUI.color = oldColor;
@@ -353,10 +353,10 @@ namespace LateJoin
             {
                 Plugin.JoinSounds.Value = joinSounds;
             }
-            bool pre = Switch(RowAt(rules, 3, ruleH), "prefix", L.T("prefixRoom"), Plugin.PrefixRoomName.Value);
-            if (pre != Plugin.PrefixRoomName.Value)
+            bool prefix = Switch(RowAt(rules, 3, ruleH), "prefix", L.T("prefixRoom"), Plugin.PrefixRoomName.Value);
+            if (prefix != Plugin.PrefixRoomName.Value)
             {
-                Plugin.PrefixRoomName.Value = pre;
+                Plugin.PrefixRoomName.Value = prefix;
             }
             bool hud = Switch(RowAt(rules, 0, ruleH), "hud", L.T("hud"), Plugin.ShowHud.Value);
             if (hud != Plugin.ShowHud.Value)
@@ -388,10 +388,10 @@ namespace LateJoin
             {
                 Plugin.ProtectContent.Value = guard;
             }
-            bool leave = Switch(RowAt(protect, 1, protectRows), "tolerate", L.T("tolerate"), Plugin.TolerateMissingContent.Value);
-            if (leave != Plugin.TolerateMissingContent.Value)
+            bool tolerate = Switch(RowAt(protect, 1, protectRows), "tolerate", L.T("tolerate"), Plugin.TolerateMissingContent.Value);
+            if (tolerate != Plugin.TolerateMissingContent.Value)
             {
-                Plugin.TolerateMissingContent.Value = leave;
+                Plugin.TolerateMissingContent.Value = tolerate;
             }
             return Footer(x, protect.yMax, w, L.T("protectNote"));
         }
@@ -406,19 +406,19 @@ namespace LateJoin
             y = Header(x, y, w, L.T("secLate"));
             float[] rows = { h, 66 };
             var group = Group(x, y, w, rows);
-            bool v = Switch(RowAt(group, 0, rows), "allow", L.T("allow"), Plugin.AllowLateJoin.Value);
-            if (v != Plugin.AllowLateJoin.Value)
+            bool allow = Switch(RowAt(group, 0, rows), "allow", L.T("allow"), Plugin.AllowLateJoin.Value);
+            if (allow != Plugin.AllowLateJoin.Value)
             {
-                Plugin.AllowLateJoin.Value = v;
+                Plugin.AllowLateJoin.Value = allow;
             }
             float cur = Plugin.SettleSeconds.Value;
             // Range 0 to 15 s with a 0.5 step, labelled with one decimal such as "2.5 s";
             // Approximately keeps float noise from triggering a write.
-            float p = Slider(RowAt(group, 1, rows), L.T("settle"), cur, 0f, 15f, 0.5f,
+            float settle = Slider(RowAt(group, 1, rows), L.T("settle"), cur, 0f, 15f, 0.5f,
                 cur.ToString("0.0") + " s");
-            if (!Mathf.Approximately(p, cur))
+            if (!Mathf.Approximately(settle, cur))
             {
-                Plugin.SettleSeconds.Value = p;
+                Plugin.SettleSeconds.Value = settle;
             }
             return Footer(x, group.yMax, w, (master ? L.T("allowNote") : L.T("clientNote")) + "  " + L.F("hotkey", Plugin.ToggleKey.Value));
         }
@@ -464,7 +464,6 @@ namespace LateJoin
             Right(RowAt(g, 3, rows), L.T(master ? "roleHost" : "roleClient"), Gfx.Sub);
 
             Label(RowAt(g, 4, rows), L.F("players", r.PlayerCount, r.MaxPlayers));
-            y = g.yMax;
             return g.yMax;
         }
 
@@ -516,20 +515,20 @@ namespace LateJoin
             var vis = RowAt(room, 0, roomRows);
             Label(vis, L.T("roomVisibility"));
             var visRect = new Rect(vis.xMax - 16 - 190, vis.y + 8, 190, 30);
-            int p = Segmented(visRect, "vis", L.T("publicRoom"), L.T("privateRoom"),
+            int picked = Segmented(visRect, "vis", L.T("publicRoom"), L.T("privateRoom"),
                 Plugin.HostPublic.Value);
             // 0 means no click; 1 is the first segment (public), and any other value sets private.
-            if (p != 0)
+            if (picked != 0)
             {
-                Plugin.HostPublic.Value = p == 1;
+                Plugin.HostPublic.Value = picked == 1;
             }
 
             // Private rooms grey out the name and prefix rows; enabled is reset after the prefix
             // field so the slider and everything below stay active.
             GUI.enabled = Plugin.HostPublic.Value;
-            var nm = RowAt(room, 1, roomRows);
-            Label(nm, L.T("roomName"));
-            string name = Field(new Rect(nm.xMax - 16 - 236, nm.y + 7, 236, 32),
+            var nameRow = RowAt(room, 1, roomRows);
+            Label(nameRow, L.T("roomName"));
+            string name = Field(new Rect(nameRow.xMax - 16 - 236, nameRow.y + 7, 236, 32),
                 "name", Plugin.HostRoomName.Value, 60, L.T("roomNameHint"));
             if (name != Plugin.HostRoomName.Value)
             {
@@ -542,10 +541,10 @@ namespace LateJoin
                 Plugin.PrefixRoomName.Value = prefix;
             }
 
-            var pre = RowAt(room, 3, roomRows);
-            Label(pre, L.T("prefixLabel"));
+            var prefixRow = RowAt(room, 3, roomRows);
+            Label(prefixRow, L.T("prefixLabel"));
             // The placeholder shows the default prefix from L.RoomPrefix.
-            string tag = Field(new Rect(pre.xMax - 16 - 236, pre.y + 7, 236, 32),
+            string tag = Field(new Rect(prefixRow.xMax - 16 - 236, prefixRow.y + 7, 236, 32),
                 "prefix", Plugin.RoomPrefixText.Value, 24, L.F("prefixDefault", L.RoomPrefix));
             if (tag != Plugin.RoomPrefixText.Value)
             {
@@ -556,10 +555,10 @@ namespace LateJoin
             int max = Plugin.HostMaxPlayers.Value;
             // Runs 1 to 20 in steps of 1; the float is rounded back and stored only when the
             // integer changes.
-            float f = Slider(RowAt(room, 4, roomRows), L.T("maxPlayers"), max, 1, 20, 1, max.ToString());
-            if (Mathf.RoundToInt(f) != max)
+            float limit = Slider(RowAt(room, 4, roomRows), L.T("maxPlayers"), max, 1, 20, 1, max.ToString());
+            if (Mathf.RoundToInt(limit) != max)
             {
-                Plugin.HostMaxPlayers.Value = Mathf.RoundToInt(f);
+                Plugin.HostMaxPlayers.Value = Mathf.RoundToInt(limit);
             }
             y = Footer(x, room.yMax, w, L.T("hostNote"));
 
@@ -918,8 +917,7 @@ namespace LateJoin
                 return card.yMax;
             }
 
-            float inner2 = w - 32;
-            var details = new System.Collections.Generic.List<string>();
+            var details = new List<string>();
             details.Add(RegionLine(room));
             details.Add(StageText(meta));
             // Age in the unit of RoomMeta.Now, clamped at 0 and shown as age/60 and age%60, so 185
@@ -934,10 +932,10 @@ namespace LateJoin
                 details.Add(L.F("saveLabel", meta.Save));
             }
             string line = string.Join("  ·  ", details.ToArray());
-            // The version badge follows the detail text, but never past inner2 minus 120 even when
+            // The version badge follows the detail text, but never past inner minus 120 even when
             // the text is longer.
-            float lineW = Mathf.Min(Small.CalcSize(new GUIContent(line)).x + 10, inner2 - 120);
-            GUI.Label(new Rect(card.x + 16, card.y + 42, inner2 - 120, 22), line, Small);
+            float lineW = Mathf.Min(Small.CalcSize(new GUIContent(line)).x + 10, inner - 120);
+            GUI.Label(new Rect(card.x + 16, card.y + 42, inner - 120, 22), line, Small);
             Badge(card.x + 16 + lineW, card.y + 44, LoadData.VersionLabel(meta.Version), LoadData.VersionColor(meta.Version));
 
             float mly = card.y + 76;

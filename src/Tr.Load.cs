@@ -14,11 +14,11 @@ namespace LateJoin
             if (raw == null) return result;
             foreach (var line in raw.Split('\n'))
             {
-                var l = line.TrimEnd('\r');
-                int b = l.IndexOf('|');
+                var entry = line.TrimEnd('\r');
+                int bar = entry.IndexOf('|');
                 // Splits at the first bar, so "a|b|c" maps a to "b|c". Lines without a key are
                 // skipped, and later duplicate keys win.
-                if (b > 0) result[l.Substring(0, b)] = l.Substring(b + 1);
+                if (bar > 0) result[entry.Substring(0, bar)] = entry.Substring(bar + 1);
             }
             return result;
         }
